@@ -1,0 +1,20 @@
+using System.Windows;
+
+namespace RaltaBex.DatabaseInfo
+{
+    /// <summary>
+    /// Interaction logic for DatabaseInfo.xaml
+    /// </summary>
+    public partial class DatabaseInfoWindow : Window
+    {
+
+        public DatabaseInfoWindow(string projectPath)
+        {
+            InitializeComponent();
+            // The view model reads the project's database information file when its properties are
+            // bound.
+            DatabaseInfoWindowViewModel dbw = new DatabaseInfoWindowViewModel(projectPath);
+            DataContext = dbw;
+        }
+    }
+}
