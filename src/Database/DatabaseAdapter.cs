@@ -251,8 +251,8 @@ namespace RaltaBex.Database
             catch (Exception ex)
             {
                 WriteLog.AddLog(ex.ToString());
-                // Shows the fixed title text as the message and the error text as the caption.
-                MessageBox.Show("RaltaBex Error ({0})", (ex.InnerException ?? ex).Message);
+                // Shows the innermost error text in the message, under the program's name.
+                MessageBox.Show(string.Format("RaltaBex Error ({0})", (ex.InnerException ?? ex).Message), "RaltaBex");
                 return null;
             }
             return dataSet;

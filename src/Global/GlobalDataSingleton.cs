@@ -24,7 +24,7 @@ namespace RaltaBex.Global
 
         #region Private fields
 
-        private const string _strBaseRegRoot = "HKEY_CURRENT_USER\\Software\\AspenTech\\Aspen Icarus Products\\";
+        private const string _strBaseRegRoot = "HKEY_CURRENT_USER\\Software\\BelneLia\\Aspen Icarus Products\\";
         private const int _commnadLineMax = 6;
         private string _version = string.Empty;
         private string _databaseType = "SQLSERVER";
