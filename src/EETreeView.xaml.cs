@@ -18,7 +18,7 @@ namespace RaltaBex
                                         new PropertyMetadata(OnItemsSourcePropertyChanged));
 
         /// <summary>
-        /// Holds the Tag (Description) of the most recently checked box. It is cleared on any
+        /// Holds the Tag (Prompt) of the most recently checked box. It is cleared on any
         /// uncheck, even when other boxes stay checked.
         /// </summary>
         public static readonly DependencyProperty CurrentDescriptionProperty = DependencyProperty.Register(
@@ -88,7 +88,7 @@ namespace RaltaBex
             CheckBox objCheckBox = sender as CheckBox;
             if (objCheckBox != null)
             {
-                // Tag is bound to Description; a null Description would make ToString throw here.
+                // Tag is bound to Prompt, the report's description.
                 CurrentDescription = objCheckBox.Tag.ToString();
                 RaiseEvent(new RoutedEventArgs(EETreeView.ChecKChangedEvent, objCheckBox));
             }

@@ -22,6 +22,8 @@ namespace RaltaBex
         {
             //Disable Close Button
             User32Wrapper.DisableSystemMenu(new WindowInteropHelper(this).Handle);
+            // Started only once shown, so a quick import cannot close the form before ShowDialog.
+            ((ReporterLoadingViewModel)DataContext).UpdateData();
         }
 
         private void LoadingWindow_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)

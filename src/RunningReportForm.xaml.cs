@@ -46,6 +46,8 @@ namespace RaltaBex
             // Removes the system menu once the window handle exists, which stops the user closing
             // the form while reports run.
             User32Wrapper.DisableSystemMenu(new WindowInteropHelper(this).Handle);
+            // By now the caller's initializer has set ReportLists and ReportsImportType.
+            ((RunningReportFormViewModel)DataContext).RunningCommand.Execute(this);
         }
 
         /// <summary>
