@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Windows;
 
 using RaltaBex.Database;
-using RaltaBex.Helper;
 using RaltaBex.Global;
 
 namespace RaltaBex

@@ -40,7 +40,7 @@ namespace RaltaBex.Database
             {
                 if (string.IsNullOrEmpty(_databaseServerInfo))
                 {
-                    _databaseServerInfo = RegistryHelper.GetValue(GlobalDataSingleton.GetInstance().Version, "SQL Server Database Info");
+                    _databaseServerInfo = RegistryHelper.GetValue(GlobalDataSingleton.GetInstance().Version, "SQL Server Database Info", null);
                     if (string.IsNullOrEmpty(_databaseServerInfo))
                     {
                         _databaseServerInfo = "(LocalDB)\\MSSQLLocalDB_EEV12";

@@ -3,6 +3,7 @@ using System;
 using System.Data.Common;
 using System.IO;
 using System.Runtime.InteropServices;
+using AspenTech.StrongNameSigned;
 
 namespace DatabaseCommon
 {

@@ -1,7 +1,6 @@
 using RaltaBex.Database;
 using RaltaBex.Global;
 using RaltaBex.RDLReportViewer;
-using RaltaBex.UserControls;
 using RaltaBex.Utility;
 using Microsoft.Win32;
 using System;

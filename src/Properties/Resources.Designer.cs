@@ -392,7 +392,7 @@ namespace RaltaBex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to SmartCallOut Summary.
+        ///   Looks up a localized string similar to Standard.
         /// </summary>
         public static string RaltaBex_MainGUIReportType1 {
             get {
@@ -401,7 +401,7 @@ namespace RaltaBex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Sensitivity Analysis Summary.
+        ///   Looks up a localized string similar to Management.
         /// </summary>
         public static string RaltaBex_MainGUIReportType2 {
             get {
@@ -410,7 +410,7 @@ namespace RaltaBex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to iRAP: Quantitative Risk Analysis Summary.
+        ///   Looks up a localized string similar to Excel.
         /// </summary>
         public static string RaltaBex_MainGUIReportType3 {
             get {
@@ -419,7 +419,7 @@ namespace RaltaBex.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to iRAP: Qualitative Risk Analysis Summary.
+        ///   Looks up a localized string similar to Updates On Demand.
         /// </summary>
         public static string RaltaBex_MainGUIReportType4 {
             get {

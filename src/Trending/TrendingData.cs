@@ -196,7 +196,7 @@ namespace RaltaBex.Trending
                      * First obtain a schema list of tables in the final trend database and insert one by one
                      * from reports table. Once inserted, we need to clear reports table for next set of values.
                      */
-                    List<string> tableNames = databaseBuilder.GetSchemaList(TrendingDatabaseName, SchemaType.TABLE);
+                    List<string> tableNames = databaseBuilder.GetSchemaList(TrendingDatabaseName, RaltaBex.Database.SchemaType.TABLE);
                     // The filled tables are copied back into the trending database before they are
                     // truncated; swapping these two steps would lose the snapshot.
                     databaseBuilder.ImportSelectedDatabaseTables(databaseBuilder.ReportsDatabaseName, tableNames, TrendingDatabaseName);
@@ -470,7 +470,7 @@ namespace RaltaBex.Trending
                                     DatabaseFactories.GetFactory(GlobalDataSingleton.GetInstance().DatabaseType));
                 if (ediDatabaseAdapter.Open())
                 {
-                    List<string> tableNames = ediDataBuilder.GetSchemaList(TrendingDatabaseName, SchemaType.TABLE);
+                    List<string> tableNames = ediDataBuilder.GetSchemaList(TrendingDatabaseName, RaltaBex.Database.SchemaType.TABLE);
                     foreach (string tablename in tableNames)
                     {
                         // Table names come from the database schema and are not bracketed, so a
