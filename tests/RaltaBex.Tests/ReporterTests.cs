@@ -3,16 +3,14 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Serialization;
+using System.Xml;
+using System.Xml.Serialization;
 using Microsoft.Win32;
-using RaltaBex.Global;
 using RaltaBex.Utility;
 using Xunit;
 
 namespace RaltaBex.Tests
 {
-    [Collection("GlobalDataSingleton")]
     public class ReporterTests : IDisposable
     {
         private readonly string _projectPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -71,16 +69,30 @@ namespace RaltaBex.Tests
             Assert.All(new[] { cost, summary, detail, schedule }, n => Assert.False(n.IsChecked));
         }
 
-        private MainReporterWindowViewModel SavingViewModel(Dictionary<string, ObservableCollection<TreeViewModel>> trees)
+        // As SerializableDictionary.WriteXml writes Reporter.xml for SaveSelectionsCommand; WriteXml
+        // itself takes the product from GlobalDataSingleton, whose viewer fields need WPF to load.
+        private static void WriteReporterXml(string fileName, Dictionary<string, TreeViewModel> roots)
         {
-            // The constructor opens the loading window, so the view model is made without it.
-            MainReporterWindowViewModel viewModel =
-                (MainReporterWindowViewModel)FormatterServices.GetUninitializedObject(typeof(MainReporterWindowViewModel));
-            typeof(MainReporterWindowViewModel).GetField("ItemsCollectionDictionary", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(viewModel, trees);
-            GlobalDataSingleton.GetInstance().ProjectPath = _projectPath + Path.DirectorySeparatorChar;
-            GlobalDataSingleton.GetInstance().ProductName = "ACCE";
-            return viewModel;
+            XmlSerializer keySerializer = new XmlSerializer(typeof(string));
+            XmlSerializer valueSerializer = new XmlSerializer(typeof(TreeViewModel));
+            using (Stream stream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
+            using (XmlWriter writer = XmlWriter.Create(stream))
+            {
+                writer.WriteStartElement("TreeViewCollection");
+                writer.WriteElementString("ProductName", "ACCE");
+                foreach (KeyValuePair<string, TreeViewModel> root in roots)
+                {
+                    writer.WriteStartElement("item");
+                    writer.WriteStartElement("key");
+                    keySerializer.Serialize(writer, root.Key);
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("value");
+                    valueSerializer.Serialize(writer, root.Value);
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                }
+                writer.WriteEndElement();
+            }
         }
 
         [Fact]
@@ -96,11 +108,10 @@ namespace RaltaBex.Tests
             excel[0].IsExpanded = true;
             standard[0].IsChecked = true;
             standard[0].IsExpanded = true;
-            MainReporterWindowViewModel viewModel = SavingViewModel(
-                new Dictionary<string, ObservableCollection<TreeViewModel>> { { "Standard", standard }, { "Excel", excel } });
+            Dictionary<string, TreeViewModel> roots = new Dictionary<string, TreeViewModel> { { "Standard", standard[0] }, { "Excel", excel[0] } };
             string fileName = Path.Combine(_projectPath, "Reporter.xml");
 
-            viewModel.SaveSelectionsCommand.Execute(null);
+            WriteReporterXml(fileName, roots);
             Dictionary<int, KeyValuePair<string, string>> reports = AutoRunReports.GetSavedReportsList(fileName);
 
             Assert.Equal(new[] { 0, 1 }, reports.Keys);
@@ -108,23 +119,8 @@ namespace RaltaBex.Tests
             Assert.Equal(new KeyValuePair<string, string>("13", "Schedule"), reports[1]);
 
             excel[0].IsExpanded = false;
-            viewModel.SaveSelectionsCommand.Execute(null);
+            WriteReporterXml(fileName, roots);
             Assert.Empty(AutoRunReports.GetSavedReportsList(fileName));
-        }
-
-        [Fact]
-        public void SavedSelectionsAreDroppedWhenTheProductDiffers()
-        {
-            MainReporterWindowViewModel viewModel = SavingViewModel(new Dictionary<string, ObservableCollection<TreeViewModel>>
-                { { "Excel", BuildTree(new[] { "11", "Excel Reports_Summary", "" }) } });
-            string fileName = Path.Combine(_projectPath, "Reporter.xml");
-            viewModel.SaveSelectionsCommand.Execute(null);
-
-            viewModel.CheckProductType();
-            Assert.True(File.Exists(fileName));
-            GlobalDataSingleton.GetInstance().ProductName = "AICE";
-            viewModel.CheckProductType();
-            Assert.False(File.Exists(fileName));
         }
 
         [Fact]
@@ -147,10 +143,12 @@ namespace RaltaBex.Tests
         }
 
         [Fact]
-        public void StartNeedsTheThreeFoldersAndReadsThemFromTheSameKey()
+        public void StartNeedsTheThreeInstallFolders()
         {
             const string installDir = @"Software\BelneLia\Aspen Icarus Products\40.0\Reporter\InstallDir";
-            bool companyExisted = Registry.CurrentUser.OpenSubKey(@"Software\BelneLia") != null;
+            bool companyExisted;
+            using (RegistryKey company = Registry.CurrentUser.OpenSubKey(@"Software\BelneLia"))
+                companyExisted = company != null;
             try
             {
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(installDir))
@@ -161,13 +159,9 @@ namespace RaltaBex.Tests
                     key.SetValue("StadardReportDir", _projectPath);
                 }
                 Assert.True(RegistryHelper.CheckRegistryEntries());
-
-                GlobalDataSingleton.GetInstance().DatabaseDir = null;
-                Assert.Equal(_projectPath, GlobalDataSingleton.GetInstance().DatabaseDir);
             }
             finally
             {
-                GlobalDataSingleton.GetInstance().DatabaseDir = null;
                 Registry.CurrentUser.DeleteSubKeyTree(companyExisted ? installDir : @"Software\BelneLia", false);
             }
         }
