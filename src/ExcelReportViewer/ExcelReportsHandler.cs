@@ -391,9 +391,8 @@ namespace RaltaBex.ExcelReportViewer
                 SetOutputFilePath(filename);
                 return filename;
             }
-            // This line runs only when the database cannot be opened. It re-enters the getter
-            // while the field is still empty, so it recurses until the stack overflows.
-            return OutputReportPath;
+            // Without the database the default name in the project Output folder is used.
+            return Path.Combine(_outputDir, "EEV12.0_Reports" + ".xlsm");
         }
 
         private void SetOutputFilePath(string outputpath)
@@ -1162,8 +1161,8 @@ namespace RaltaBex.ExcelReportViewer
 
                 export.FixIE6TransparentPngSupport = true;
                 export.ExportAllVisibleSheetsAsTabs(path, "SingleItem", ".htm", null, null, selector);
-                // File.Move throws if SingleItem.htm already exists in the folder from an earlier
-                // run.
+                // The first page replaces SingleItem.htm from an earlier run.
+                File.Delete(Path.Combine(path, "SingleItem.htm"));
                 File.Move(export.GeneratedFiles.GetHtmlFiles()[0], Path.Combine(path, "SingleItem.htm"));
             }
         }
