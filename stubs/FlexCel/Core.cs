@@ -1,5 +1,4 @@
 // Working replacement of FlexCel's API for this project (FlexCel.Core: formats, colours, links, cell addresses), handing the work to ClosedXML.
-using System.Collections.Generic;
 using ClosedXML.Excel;
 
 namespace FlexCel.Core
