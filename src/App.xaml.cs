@@ -92,6 +92,8 @@ namespace RaltaBex
                 }
             }
 
+            Utility.MRUFileList.GetInstance().ReadMRUList(global.ProjectPath);
+
             // Lower-cased so the mutex name matches regardless of machine, user, project or
             // scenario name casing.
             string strMutexName = string.Format("{0}{1}{2}{3}{4}", "V12.0", Environment.MachineName, Environment.UserName, global.ProjectName, global.ScenarioName).ToLower();
@@ -170,7 +172,6 @@ namespace RaltaBex
                 }
                 else if (global.RunType.StartsWith("REPORTER_PROJ"))
                 {
-                    Utility.MRUFileList.GetInstance().ReadMRUList(global.ProjectPath);
                     // A project run type that also contains "REPORTER_AUTORUN" opens the window
                     // with Excel as the report type.
                     if (global.RunType.Contains("REPORTER_AUTORUN"))

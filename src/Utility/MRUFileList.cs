@@ -118,11 +118,11 @@ namespace RaltaBex.Utility
 					{
 						case XmlNodeType.Text:
 							// Every text node is checked, whatever element it sits in. Only paths
-							// ending in .pdf, .xlsx, .xlsm or .doc are kept, in any letter case,
+							// ending in .pdf, .xlsx, .xlsm, .doc or .docx are kept, in any letter case,
 							// and duplicates are not filtered.
 							extension = Path.GetExtension(reader.Value).ToLower();
 							//Only add if extension are these 
-							if (extension == ".pdf" || extension == ".xlsx" || extension == ".xlsm" || extension == ".doc")
+							if (extension == ".pdf" || extension == ".xlsx" || extension == ".xlsm" || extension == ".doc" || extension == ".docx")
 								RecentReports.Add(reader.Value);
 							break;
 					}

@@ -131,6 +131,7 @@ namespace RaltaBex.Tests
             list.Add(@"C:\Out\Costs.xlsx");
             list.Add(@"C:\Out\Costs.xlsx");
             list.Add(@"C:\Out\Schedule.PDF");
+            list.Add(@"C:\Out\Summary.docx");
             list.Add(@"C:\Out\Notes.txt");
             list.SaveMRUList(_projectPath);
             list.RecentReports.Clear();
@@ -138,7 +139,7 @@ namespace RaltaBex.Tests
             list.ReadMRUList(_projectPath);
             list.Add(@"C:\Out\Schedule.PDF");
 
-            Assert.Equal(new[] { @"C:\Out\Costs.xlsx", @"C:\Out\Schedule.PDF" }, list.RecentReports);
+            Assert.Equal(new[] { @"C:\Out\Costs.xlsx", @"C:\Out\Schedule.PDF", @"C:\Out\Summary.docx" }, list.RecentReports);
             list.RecentReports.Clear();
         }
 
