@@ -143,10 +143,11 @@ namespace RaltaBex.Global
             set 
             { 
                 // Clearing the cached names forces ProjectName and ScenarioName to re-split the
-                // new path on next read.
+                // new path on next read, and ReportsDatabaseDir to be built from them again.
                 _projectPath = value;
                 _projectname = string.Empty;
                 _scenarioname = string.Empty;
+                _reportsDatabaseDir = null;
             }
         }
 
@@ -441,22 +442,29 @@ namespace RaltaBex.Global
         public DataTable GetManagementReportsData(string sID)
         {
             DataTable resultTable = new DataTable();
+            DatabaseHelper _dbHelper = new DatabaseHelper();
             try
             {
                 string sData = string.Empty;
-                DatabaseHelper _dbHelper = new DatabaseHelper();
                 if (_dbHelper.OpenAdapter())
                 {
                     sData = _dbHelper.getSQLStr(sID);
                     if (!string.IsNullOrEmpty(sData))
                     {
-                        resultTable = _dbHelper.GetManagementReportsDataTable(sData);
+                        // A failed query has shown its error and given null; the grid and the
+                        // export then get an empty table.
+                        resultTable = _dbHelper.GetManagementReportsDataTable(sData) ?? resultTable;
                     }
-                    _dbHelper.CloseAdapter();
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+            finally
+            {
+                _dbHelper.CloseAdapter();
+            }
             return resultTable;
         }
 
@@ -484,9 +492,8 @@ namespace RaltaBex.Global
                             Array[i] = Array[i].Replace("@", "#,");
                             int len = Array[i].Length;
                             // Strips the first and last character, the quotes around each format;
-                            // an entry of length 1 throws here and the catch returns the array as
-                            // partly processed.
-                            Array[i] = Array[i].Substring(1, len - 2);
+                            // an entry of length 1 has no format and becomes empty.
+                            Array[i] = len > 1 ? Array[i].Substring(1, len - 2) : string.Empty;
                         }
                     }
                 }
@@ -545,7 +552,7 @@ namespace RaltaBex.Global
         /// </summary>
         private string GetUniqueReportName(string id)
         {
-            string[] array = new string[] { string.Empty };
+            string[] array = new string[] { string.Empty, string.Empty };
             DatabaseHelper helper = new DatabaseHelper();
             if (helper.OpenAdapter())
             {
@@ -557,7 +564,7 @@ namespace RaltaBex.Global
                     return string.Empty;
             }
 
-            // If the adapter did not open, array has one entry and array[1] throws.
+            // If the adapter did not open, both names stay empty and the template is not found.
             if (!File.Exists(StadardReportDir + array[1] + ".RDL"))
             {
                 MessageBox.Show(string.Format("Template file '{0}' not found.", StadardReportDir + array[1] + ".RDL") + System.Environment.NewLine + System.Environment.NewLine + "This report will not be generated.", "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -582,8 +589,8 @@ namespace RaltaBex.Global
                 {
                     string strSQl = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", EscapeSqlLiteral(id));
 
-                    // ExecuteScalar returning null (no matching row) throws here and is swallowed
-                    // by the catch.
+                    // ExecuteScalar returning null (no matching row) throws here and is shown by
+                    // the catch.
                     TemplName = _adapter.ExecuteScalar(strSQl).ToString();
                     if (string.IsNullOrEmpty(TemplName))
                         return;
@@ -593,6 +600,10 @@ namespace RaltaBex.Global
                         return;
 
                     strSQl = GetQueryFromReport(ReportPath);
+                    // Chunks of an earlier load of this report are dropped, so a reload that gives
+                    // fewer chunks leaves none of the old ones behind.
+                    foreach (string chunkKey in SelectedReportDatables.Keys.Where(key => key.StartsWith(id + "_")).ToList())
+                        SelectedReportDatables.Remove(chunkKey);
                     int i = 0;
                     // Only reports whose post-procedure is "[MacroSet_4]" are loaded in
                     // PAGESIZE-row chunks, keyed id_1, id_2, ...; all others are stored whole
@@ -606,9 +617,6 @@ namespace RaltaBex.Global
                             if (dt == null)
                                 return;
                             i = i + 1;
-                            // Keys are assigned rather than added, so reloading a report
-                            // overwrites earlier chunks but leaves any higher-numbered chunks from
-                            // a larger earlier load.
                             SelectedReportDatables[id + "_" + i.ToString()] = dt;
                         }
                     }
@@ -618,8 +626,9 @@ namespace RaltaBex.Global
                     }
                   
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show(string.Format("The data of report '{0}' could not be loaded.", id) + System.Environment.NewLine + System.Environment.NewLine + ex.Message, "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
                 finally
                 {
