@@ -193,10 +193,11 @@ namespace RaltaBex
             {
                 string strRegEconRoot = String.Format(@"HKEY_CURRENT_USER\Software\BelneLia\Aspen Icarus Products\{0}\Kbase {0}\InstallDir\", "40.0");
                 //Can't do the public version of the path so just handle finding it in function and app common control
-                _strHelpFile = System.IO.Path.Combine(Utility.RegistryHelper.GetValue(strRegEconRoot, "HelpDir", null), "Icarus.htm");
-                // Without a help file nothing is shown and _help stays null, so the lookup is
-                // retried on the next request.
-                if (System.IO.File.Exists(_strHelpFile) == false)
+                string strHelpDir = Utility.RegistryHelper.GetValue(strRegEconRoot, "HelpDir", null);
+                _strHelpFile = System.IO.Path.Combine(strHelpDir ?? string.Empty, "Icarus.htm");
+                // Without a help folder or help file nothing is shown and _help stays null, so the
+                // lookup is retried on the next request.
+                if (strHelpDir == null || System.IO.File.Exists(_strHelpFile) == false)
                 {
                     return;
                 }

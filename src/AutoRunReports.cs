@@ -28,7 +28,7 @@ namespace RaltaBex
         public static Dictionary<int, KeyValuePair<string, string>> GetSavedReportsList(string fileName)
         {
             Dictionary<int, KeyValuePair<string, string>> list = new Dictionary<int, KeyValuePair<string, string>>();
-            using (Stream str = new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite))
+            using (Stream str = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 XmlSerializer mySerializer = new XmlSerializer(typeof(SerializableDictionary<string, TreeViewModel>));
                 // Rewinds in case the stream is not at the start, since deserializing reads from

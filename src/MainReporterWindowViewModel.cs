@@ -307,7 +307,7 @@ namespace RaltaBex
             }
             ComboBox cb = (ComboBox)obj;
             _ReportType = cb.SelectedItem.ToString();
-            using (Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite))
+            using (Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 XmlSerializer xmlser = new XmlSerializer
                     (typeof(SerializeDictionary.SerializableDictionary<string, TreeViewModel>));
@@ -323,6 +323,7 @@ namespace RaltaBex
                 if (treeViewItem == null)
                 {
                     SetTreeViewModels(obj);
+                    return;
                 }
 
                 foreach (KeyValuePair<string, TreeViewModel> item in treeViewItem)

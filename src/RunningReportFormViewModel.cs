@@ -180,7 +180,7 @@ namespace RaltaBex
                             System.Threading.Thread.Sleep(500);
                             IsRun = false;
                         }
-                    });
+                    }).ContinueWith(ShowRunError, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case ImportType.Excel:
                     // Excel and UOD runs keep the names in list order. ChangeProgressValue indexes
@@ -199,7 +199,7 @@ namespace RaltaBex
 
                         IsRun = false;
                         
-                    });
+                    }).ContinueWith(ShowRunError, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case ImportType.UOD:
                     foreach (var item in ReportLists)
@@ -216,7 +216,7 @@ namespace RaltaBex
 
                         IsRun = false;
 
-                    });
+                    }).ContinueWith(ShowRunError, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case ImportType.Management:
                     // Management needs no work here, so IsRun stays true.
@@ -233,6 +233,15 @@ namespace RaltaBex
         {
                 RunningInformation = ListNames[Convert.ToInt32(RunningReportsCount)] + ": retrieving data from database..";
                 RunningReportsCount++;
+        }
+
+        /// <summary>
+        /// Shows the error that stopped a run and ends the run, so the form closes.
+        /// </summary>
+        private void ShowRunError(System.Threading.Tasks.Task task)
+        {
+            MessageBox.Show(task.Exception.InnerException.ToString(), "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Hand);
+            IsRun = false;
         }
 
         private void CloseView()
