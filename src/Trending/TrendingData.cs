@@ -55,15 +55,16 @@ namespace RaltaBex.Trending
                 return;
             }
 
-            // Trend tables are imported into the reports database so that the per-table inserts
-            // below and the TRUNCATE statements run against copies on the reports connection.
-            databaseBuilder.ImportDatabaseTables(TrendingDatabaseName, databaseBuilder.ReportsDatabaseName);
-            
+            // Create database adapter using the connection string.
+            DatabaseAdapter databaseAdapter = new DatabaseAdapter(databaseBuilder.CreateConnectionString(databaseBuilder.ReportsDatabaseName),
+                DatabaseFactories.GetFactory(GlobalDataSingleton.GetInstance().DatabaseType));
+
             try
             {
-                // Create database adapter using the connection string.
-                DatabaseAdapter databaseAdapter = new DatabaseAdapter(databaseBuilder.CreateConnectionString(databaseBuilder.ReportsDatabaseName),
-                    DatabaseFactories.GetFactory(GlobalDataSingleton.GetInstance().DatabaseType));
+                // Trend tables are imported into the reports database so that the per-table inserts
+                // below and the TRUNCATE statements run against copies on the reports connection.
+                databaseBuilder.ImportDatabaseTables(TrendingDatabaseName, databaseBuilder.ReportsDatabaseName);
+
                 if (databaseAdapter.Open())
                 {
                     /* We need to get each table name from LstTrend database table. These are all the tables we are going 
@@ -218,21 +219,17 @@ namespace RaltaBex.Trending
             }
             catch (Exception ex)
             {
-                // Only the message is logged and the user sees no dialog; the flag below is still
-                // set on failure.
+                // Only the message is logged and the user sees no dialog.
                 WriteLog.AddLog(ex.Message);
             }
             finally
             {
+                databaseAdapter.Close();
                 Thread.CurrentThread.CurrentCulture = currentCulture;
                 // The trend database is detached on every path so later calls can create or attach
                 // it again.
                 databaseBuilder.DetachDatabase(TrendingDatabaseName, false);
             }
-
-            // This marks data as available even after an exception or a failed Open, so
-            // IsTrendDataAvaliable can report true without a check against the database.
-            _isTrendData = true;
         }
 
         /// <summary>
@@ -255,6 +252,9 @@ namespace RaltaBex.Trending
             {
                 // Get the default database builder.
                 AbstractDataBuilder ediDataBuilder = DatabaseFactories.GetDataBuilderFactory(GlobalDataSingleton.GetInstance().DatabaseType);
+                // Create database adapter using the connection string.
+                DatabaseAdapter ediDatabaseAdapter = new DatabaseAdapter(ediDataBuilder.CreateConnectionString(TrendingDatabaseName),
+                    DatabaseFactories.GetFactory(GlobalDataSingleton.GetInstance().DatabaseType));
 
                 try
                 {
@@ -262,10 +262,6 @@ namespace RaltaBex.Trending
                     {
                         return false;
                     }
-
-                    // Create database adapter using the connection string.
-                    DatabaseAdapter ediDatabaseAdapter = new DatabaseAdapter(ediDataBuilder.CreateConnectionString(TrendingDatabaseName),
-                        DatabaseFactories.GetFactory(GlobalDataSingleton.GetInstance().DatabaseType));
 
                     int count = 0;
                     if (ediDatabaseAdapter.Open())
@@ -285,6 +281,7 @@ namespace RaltaBex.Trending
                 }
                 finally
                 {
+                    ediDatabaseAdapter.Close();
                     ediDataBuilder.DetachDatabase(TrendingDatabaseName, false);
                 }
             }
@@ -404,8 +401,8 @@ namespace RaltaBex.Trending
                 {
                     FlexCelReport report = new FlexCelReport();
                     report.AddTable(reportname.Replace(" ", string.Empty), dataTableData);
-                    // Logo.bmp must exist in the output folder; if it is missing the exception is
-                    // swallowed below and that report's sheet is skipped without notice.
+                    // Logo.bmp must exist in the output folder; if it is missing that report's sheet
+                    // is skipped and the user is told below.
                     using (FileStream fs = new FileStream(System.IO.Path.Combine(outputdir, "Logo.bmp"), FileMode.Open))
                     {
                         // Read image data into byte stream.
@@ -436,9 +433,9 @@ namespace RaltaBex.Trending
                     _xlFile.SheetName = reportname;
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-
+                MessageBox.Show(string.Format("The '{0}' sheet could not be created.\n\n{1}", reportname, ex.Message), "Economics Reporter", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -479,10 +476,10 @@ namespace RaltaBex.Trending
                     }
                     ediDatabaseAdapter.Close();
                     MessageBox.Show("Trending data cleared successfully.", "Economics Reporter", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    // _isTrendDataCheckMade stays true from the check above, so the cached false
+                    // is returned until the next reset.
+                    _isTrendData = false;
                 }
-                // The flag is cleared even when Open fails, but _isTrendDataCheckMade stays true
-                // from the check above, so the cached false is returned until the next reset.
-                _isTrendData = false;
             }
             catch (Exception ex)
             {
