@@ -15,6 +15,15 @@ namespace RaltaBex.Utility
 			if (_mutex == null)
 				return;
 
+			// Only the thread that took the mutex can give it up; on any other thread, such as the
+			// finalizer's at exit, ReleaseMutex throws and closing the handle is all that is left.
+			try
+			{
+				_mutex.ReleaseMutex();
+			}
+			catch (ApplicationException)
+			{
+			}
 			_mutex.Dispose();
 			_mutex = null;
 		}
@@ -41,6 +50,7 @@ namespace RaltaBex.Utility
 
 			if (!loResult)
 			{
+				loMutex.Dispose();
 				return false;
 			}
 

@@ -65,8 +65,7 @@ namespace RaltaBex.Utility
 				{
                     //File do not exist
 					string message = string.Format("The report '{0}' cannot be opened. \n\nDo you want to remove the reference(s) to it from the Recent list(s)?", filepath);
-					// The entry is removed only after the user confirms; any exception while
-					// opening the file is swallowed.
+					// The entry is removed only after the user confirms.
 					if (System.Windows.Forms.MessageBox.Show(message, "Economics Reporter", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
 					{
                         //remove the item.
@@ -74,31 +73,32 @@ namespace RaltaBex.Utility
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				System.Windows.Forms.MessageBox.Show(string.Format("The report '{0}' cannot be opened.\n\n{1}", filepath, ex.Message), "Economics Reporter", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
 
 		/// <summary>
-		/// Overwrites MRUList.xml in the given folder. A failure part way through leaves the stream
-		/// open and the file may be truncated.
+		/// Overwrites MRUList.xml in the given folder. A failure part way through closes the file,
+		/// which may be left truncated.
 		/// </summary>
 		internal void SaveMRUList(string filepath)
 		{
-			FileStream stream = new FileStream(Path.Combine(filepath, _filename), FileMode.Create);
-			XmlWriter writer = XmlWriter.Create(stream);
-
-			writer.WriteStartDocument();
-			writer.WriteStartElement("MRUList");
-            
-			foreach (string report in RecentReports)
+			using (FileStream stream = new FileStream(Path.Combine(filepath, _filename), FileMode.Create))
+			using (XmlWriter writer = XmlWriter.Create(stream))
 			{
-				writer.WriteElementString("RecentFileName", report);
+				writer.WriteStartDocument();
+				writer.WriteStartElement("MRUList");
+
+				foreach (string report in RecentReports)
+				{
+					writer.WriteElementString("RecentFileName", report);
+				}
+				writer.WriteEndElement();
+				writer.WriteEndDocument();
+				writer.Flush();
 			}
-			writer.WriteEndElement();
-			writer.WriteEndDocument();
-			writer.Flush();
-			stream.Close();
 		}
 
 		internal void ReadMRUList(string filepath)
@@ -108,7 +108,7 @@ namespace RaltaBex.Utility
 			if (!File.Exists(Path.Combine(filepath, _filename)))
 				return;
 
-			using (FileStream stream = new FileStream(Path.Combine(filepath, _filename), FileMode.Open))
+			using (FileStream stream = new FileStream(Path.Combine(filepath, _filename), FileMode.Open, FileAccess.Read))
 			using (XmlReader reader = XmlReader.Create(stream))
 			{
 				string extension = string.Empty;
