@@ -312,6 +312,7 @@ namespace RaltaBex
             if (this._isTyping)
             {
                 GotoReportbyIndex();
+                this._isTyping = false;
             }
         }
 
@@ -430,7 +431,7 @@ namespace RaltaBex
                 sProjectName = sPaths[sPaths.Length - 2];
             }
 
-            string fileName = productInfo.ProjectPath + "ManagementReports.xlsx";
+            string fileName = Path.Combine(productInfo.ProjectPath, "ManagementReports.xlsx");
             FlexcelWriter fw = new FlexcelWriter(sProjectName, sProjectPath, fileName, productName);
             foreach (var vKeyValuePair in _DiclisIds)
             {
@@ -444,7 +445,11 @@ namespace RaltaBex
             }
 
             fw.CreateIndexSheet();
-            fw.Exit(fileName);
+            if (!fw.Exit(fileName))
+            {
+                MessageBox.Show(fileName + " could not be saved.", "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             // The file is opened only if it exists after saving.
             if (File.Exists(fileName))
             {

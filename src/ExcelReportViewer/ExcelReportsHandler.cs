@@ -326,9 +326,9 @@ namespace RaltaBex.ExcelReportViewer
             {
                 foreach (var val in _listIdsNames)
                 {
-                    string strQuery = string.Format("SELECT Name, TreeView1, Prompt, TemplName, SheetName, SubQueries, PostProcedure, MultiSheetID, PreRunQueries, PostRunQueries FROM [Stored Reports] WHERE ID= {0} AND TYPE='Excel'", val.Key);
+                    string strQuery = "SELECT Name, TreeView1, Prompt, TemplName, SheetName, SubQueries, PostProcedure, MultiSheetID, PreRunQueries, PostRunQueries FROM [Stored Reports] WHERE ID= @ID AND TYPE='Excel'";
 
-                    DataTable dataTable = databaseAdapter.ExecuteQuery(strQuery);
+                    DataTable dataTable = databaseAdapter.ExecuteQuery(strQuery, new List<SqlParameter>() { new SqlParameter("@ID", val.Key) });
 
                     if (dataTable.Rows.Count > 0)
                     {
@@ -1007,7 +1007,7 @@ namespace RaltaBex.ExcelReportViewer
                 if (reportNamePair.Value != null)
                 {
                     _xlFile.SetCellFromString(i, 2, reportNamePair.Value);
-                    targetFull = "'" + sheetName + "'!A1";
+                    targetFull = "'" + sheetName.Replace("'", "''") + "'!A1";
                     THyperLink hyperLink = new THyperLink(THyperLinkType.CurrentWorkbook, string.Empty, string.Empty, string.Empty, targetFull);
                     _xlFile.AddHyperLink(new TXlsCellRange(i, 2, i, 2), hyperLink);
                 }
@@ -1082,13 +1082,13 @@ namespace RaltaBex.ExcelReportViewer
             var reportNamePair = _listWS.FirstOrDefault(stringToCheck => stringToCheck.Key.Equals(sheetName));
             if (reportNamePair.Value != null)
             {
-                int indexOfOpenParen = sheetName.IndexOf('(');
-                int indexOfCloseParen = sheetName.IndexOf(')');
+                int indexOfOpenParen = sheetName.LastIndexOf('(');
+                int indexOfCloseParen = sheetName.LastIndexOf(')');
 
                 if (indexOfOpenParen > 0 || indexOfCloseParen > 0)
                 {
                     // A duplicate name that already ends in "(n)" gets its number bumped; the base
-                    // is the text before the first "(", so a name with ")" but no "(" would throw
+                    // is the text before the last "(", so a name with ")" but no "(" would throw
                     // here.
                     string currnetName = sheetName.Substring(0, indexOfOpenParen);
                     int parseSheetNumber;
@@ -1106,19 +1106,23 @@ namespace RaltaBex.ExcelReportViewer
                             sheetName = currnetName + string.Format("({0})", parseSheetNumber.ToString());
                         }
                     }
+                    else
+                    {
+                        sheetName = sheetName + string.Format("({0})", count);
+                    }
 
                 }
                 else
                 {
-                    // First duplicate of a name without parentheses becomes "name(1)"; later
-                    // clashes go through the numbered branch above and become "(2)", "(3)" and so
-                    // on.
+                    // First duplicate of a name without parentheses becomes "name(1)", as does one
+                    // whose last parentheses hold no number; later clashes go through the
+                    // numbered branch above and become "(2)", "(3)" and so on.
                     sheetName = sheetName + string.Format("({0})", count);
                 }
                 //Re-check the sheet name has more than 31 chars
                 if (sheetName.Length > MAX_WORKSHEETNMAE_LIMIT)
                 {
-                    String[] strlist = sheetName.Split('(');
+                    String[] strlist = { sheetName.Substring(0, sheetName.LastIndexOf('(')), sheetName.Substring(sheetName.LastIndexOf('(') + 1) };
                     strlist[1] = "(" + strlist[1];
                     strlist[0] = strlist[0].Substring(0, MAX_WORKSHEETNMAE_LIMIT - strlist[1].Length);
                     sheetName = strlist[0] + strlist[1];
@@ -1209,6 +1213,10 @@ namespace RaltaBex.ExcelReportViewer
             catch (System.Exception ex)
             {
                 WriteLog.AddLog(ex.Message);
+            }
+            finally
+            {
+                databaseAdapter.Close();
             }
         }
     }

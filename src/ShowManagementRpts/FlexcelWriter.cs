@@ -282,9 +282,9 @@ namespace RaltaBex.ShowManagementRpts
                 _xlFile.SetCellFromString(n, 1, sheetCount.ToString());
                 _xlFile.SetCellFromString(n, 2, sheetName);
 
-                // The quotes let the link target sheet names that contain spaces; a name
-                // containing an apostrophe would break the reference.
-                formula = "'" + sheetName + "'!A1";
+                // The quotes let the link target sheet names that contain spaces; an apostrophe
+                // in the name is doubled inside them.
+                formula = "'" + sheetName.Replace("'", "''") + "'!A1";
                 THyperLink reportLink = new THyperLink(THyperLinkType.CurrentWorkbook, "", /*tooltip*/"", "", formula);
                 _xlFile.AddHyperLink(new TXlsCellRange(n, 2, n, 2), reportLink);
 
@@ -293,12 +293,11 @@ namespace RaltaBex.ShowManagementRpts
                 sheetCount++;
             }
 
-            // The frozen row is sheetCount plus one, which is one past the last listed report, so
-            // the whole list stays pinned.
-            _xlFile.FreezePanes(new TCellAddress(currRow + sheetCount, 3));       
+            // Freezes the header row and the first two columns.
+            _xlFile.FreezePanes(new TCellAddress(currRow + 1, 3));       
         }
 
-        public void Exit(string strFile)
+        public bool Exit(string strFile)
         {
             try
             {
@@ -307,14 +306,16 @@ namespace RaltaBex.ShowManagementRpts
                 _xlFile.FormulaReferenceStyle = TReferenceStyle.A1;
                 _xlFile.OptionsR1C1 = false;
 
-                // Save errors are swallowed, so the caller cannot tell whether the file was
+                // A failed save returns false, so the caller can tell whether the file was
                 // written.
                 _xlFile.Save(strFile);
                 _xlFile = null;
             }
             catch
             {
+                return false;
             }
+            return true;
         }      
         #endregion
     }
