@@ -51,8 +51,8 @@ namespace RaltaBex.RDLReportViewer
 
         /// <summary>
         /// Setting this to false is what makes the next InitializeViewer call Reset the viewer and
-        /// load a new ReportPath. Every report and page navigation handler clears it before
-        /// reloading for that reason.
+        /// load a new ReportPath. Every report navigation handler clears it before reloading for
+        /// that reason; page navigation keeps the loaded report and only swaps its data.
         /// </summary>
         private bool ReportViewerLoaded
         {
@@ -271,7 +271,11 @@ namespace RaltaBex.RDLReportViewer
                                 "Economics Reporter", MessageBoxButton.OK, MessageBoxImage.Information);
                             System.Diagnostics.Process.Start(fullpath);
                         }
-                        catch (Exception){}
+                        catch (Exception ex)
+                        {
+                            System.Windows.MessageBox.Show(ex.Message, "Economics Reporter", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
+                        }
 
                         // Using application dispatcher to make sure whatever type and needs UI updation, it is all within the main UI thread.
                         System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => MRUFileList.GetInstance().Add(fullpath)));
@@ -318,12 +322,12 @@ namespace RaltaBex.RDLReportViewer
 
                 // Iterates every report in ReportLists and loads each one into the same viewer in
                 // turn, so only the last report stays displayed. ReportLists values are
-                // KeyValuePairs, so kv.Value.Key is the stored report ID. It is used unquoted in
-                // the SQL.
+                // KeyValuePairs, so kv.Value.Key is the stored report ID. It is quoted and its single
+                // quotes are doubled in the SQL.
                 foreach (var kv in ReportLists)
                 {
 
-                    string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= {0} AND TYPE='Crystal'", kv.Value.Key);
+                    string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", kv.Value.Key == null ? kv.Value.Key : kv.Value.Key.Replace("'", "''"));
              
                     var templateName = databaseAdapter.ExecuteScalar(templateNameQuery);
                     LoadReportData(ref databaseAdapter, templateName.ToString(), kv.Value.Key, isNew);
@@ -453,9 +457,9 @@ namespace RaltaBex.RDLReportViewer
                             queryString = "SELECT [Kbase Run Date/Time] FROM [0_ELQ_EstRunDateTime]";
                             break;
                         case "repdesc":
-                            // Unlike the template query, this ID is put into the SQL unquoted and
-                            // unescaped.
-                            queryString = string.Format("SELECT [Prompt] FROM [Stored Reports] WHERE ID= {0} AND TYPE='Crystal'", id);
+                            // As in the template query, the ID is quoted and its single quotes are
+                            // doubled.
+                            queryString = string.Format("SELECT [Prompt] FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", id == null ? id : id.Replace("'", "''"));
                             break;
 
                         case "currency":
@@ -491,9 +495,9 @@ namespace RaltaBex.RDLReportViewer
                             break;
                     }
 
-                    // These names get values from the singleton or fields, not from a query. The
-                    // case-sensitive checks for LogoImagePath and ExecutionTime mean that
-                    // lower-case spellings also reach the query branch below.
+                    // These names get values from the singleton or fields, not from a query.
+                    // Parameters that the switch above already gave a value skip the query
+                    // branch below.
                     if (reportInfo.Name.ToLower() == "scenario")
                     {
                         arrParams[i].Values.Add(GlobalDataSingleton.GetInstance().ScenarioName);
@@ -502,15 +506,11 @@ namespace RaltaBex.RDLReportViewer
                     {
                         arrParams[i].Values.Add(GlobalDataSingleton.GetInstance().ProjectName);
                     }
-                    else if (reportInfo.Name == "LogoImagePath")
-                    {
-                        arrParams[i].Values.Add("file:" + Path.Combine(GlobalDataSingleton.GetInstance().ProjectPath, "Output\\logo.bmp"));
-                    }
-                    else if (reportInfo.Name == "ExecutionTime")
+                    else if (reportInfo.Name.ToLower() == "executiontime")
                     {
                         arrParams[i].Values.Add(SReportExcuteTime);
                     }
-                    else
+                    else if (arrParams[i].Values.Count == 0)
                     {
                         // Parameters with no matching case arrive with an empty queryString. A
                         // non-string or null result becomes "--", so each parameter that reaches
@@ -730,6 +730,7 @@ namespace RaltaBex.RDLReportViewer
             if (_isTyping)
             {
                 GotoReportbyIndex();
+                _isTyping = false;
             }
         }
 
@@ -737,20 +738,17 @@ namespace RaltaBex.RDLReportViewer
         {
             if (CurrentPage >= _list.Count-1) return;
             CurrentPage += 1;
-            ReportViewerLoaded = false;
             ReloadPage();
         }
         private void btnLastPage_Click(object sender, RoutedEventArgs e)
         {
             CurrentPage = _list.Count - 1;
-            ReportViewerLoaded = false;
             ReloadPage();
         }
 
         private void btnFristPage_Click(object sender, RoutedEventArgs e)
         {
             CurrentPage = 0;
-            ReportViewerLoaded = false;
             ReloadPage();
         }
 
@@ -758,7 +756,6 @@ namespace RaltaBex.RDLReportViewer
         {
             if (CurrentPage <= 0) return;
             CurrentPage -= 1;
-            ReportViewerLoaded = false;
             ReloadPage();
         }
 
@@ -785,6 +782,7 @@ namespace RaltaBex.RDLReportViewer
             if (_isTyping)
             {
                 NavigateReportbyPage();
+                _isTyping = false;
             }
         }
 
@@ -804,7 +802,6 @@ namespace RaltaBex.RDLReportViewer
             if (CurrentPage != 0) CurrentPage--;
 
             if (CurrentPage >= _list.Count) CurrentPage = _list.Count - 1;
-            ReportViewerLoaded = false;
             ReloadPage();
             TotalPages = (_currentPage + 1) + " of " + _list.Count.ToString();
         }
