@@ -558,7 +558,7 @@ namespace RaltaBex.ExcelReportViewer
                         }));
                         Process.Start(OutputReportPath);
                     }
-                    catch (IOException ex)
+                    catch (Exception ex)
                     {
                         WriteLog.AddLog(ex.ToString());
                         MessageBox.Show(ex.ToString(), "RaltaBex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
