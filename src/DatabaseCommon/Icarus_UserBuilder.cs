@@ -109,13 +109,12 @@ namespace DatabaseCommon
             if (ex.Message.Contains("it already exists"))
             {
                // Only a failure whose message contains "it already exists" falls back to attach;
-               // any other exception is swallowed and the method still returns true.
+               // any other failure returns false.
                return CreateDatabaseUsingAttachDB();
             }
+            return false;
          }
 
-         // Reached on success and on any failure other than the "already exists" case, so true
-         // does not prove the database or its tables were created.
          return true;
       }
 

@@ -56,8 +56,6 @@ namespace DatabaseCommon
             }
             else
             {
-                // CreateDatabase returns true on most failures too, so the result means "no error
-                // left to report" and not "the database was created".
                 retVal = CreateDatabase();
             }
 
@@ -118,12 +116,13 @@ namespace DatabaseCommon
             }
             catch (Exception ex)
             {
-                // Any other exception is swallowed and the method still returns true. When the
-                // name already exists, it falls back to attaching.
+                // Any other failure returns false. When the name already exists, it falls back to
+                // attaching.
                 if (ex.Message.Contains("it already exists"))
                 {
                     return CreateDatabaseUsingAttachDB();
                 }
+                return false;
             }
 
             return true;
