@@ -135,13 +135,12 @@ namespace RaltaBex.Database
             }
             catch (Exception ex)
             {
-                // Errors are only logged, with the first [bracketed] name as a hint, and reported
-                // as 0 rows affected. Callers cannot tell a failure from no change.
+                // Errors are logged, with the first [bracketed] name as a hint, and rethrown.
                 int start = query.IndexOf('[');
                 int end = query.IndexOf(']');
                 string tableName = start >= 0 && end > start ? query.Substring(start, end - start + 1) : string.Empty;
                 WriteLog.AddLog(ex.Message + "\n" + "Query: " + tableName + "\n" + query);
-                return 0;
+                throw;
             }
         }
 
@@ -162,10 +161,12 @@ namespace RaltaBex.Database
                 {
                     _command.Parameters.Add(new SqlParameter(aParams.ParameterName, aParams.Value));
                 }
-                IDataReader objDataReader = _factory.CreateDataReader(this._command);
-                var dataTable = new DataTable();
-                dataTable.Load(objDataReader);
-                return dataTable;
+                using (IDataReader objDataReader = _factory.CreateDataReader(this._command))
+                {
+                    var dataTable = new DataTable();
+                    dataTable.Load(objDataReader);
+                    return dataTable;
+                }
             }
             catch (Exception ex)
             {
@@ -188,10 +189,12 @@ namespace RaltaBex.Database
                     return null;
                 }
                 _command = _factory.CreateDbCommand(_connection, this.CleanSQLQuery(query));
-                IDataReader objDataReader = _factory.CreateDataReader(this._command);
-                var dataTable = new DataTable();
-                dataTable.Load(objDataReader);
-                return dataTable;
+                using (IDataReader objDataReader = _factory.CreateDataReader(this._command))
+                {
+                    var dataTable = new DataTable();
+                    dataTable.Load(objDataReader);
+                    return dataTable;
+                }
             }
             catch (Exception ex)
             {
