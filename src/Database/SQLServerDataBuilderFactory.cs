@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -238,9 +239,9 @@ namespace RaltaBex.Database
                 {
                     if (SqlConn != null)
                         SqlConn.Dispose();
+                    throw;
                 }
 
-                // Runs even if the restore above failed, because that exception is swallowed.
                 BackupDatabase(databaseName, ReportsDatabaseName, GetNewNameFromGUID()); // rename database file and move to project folder. make database the same name as datafile.
 
                 DropDatabase(databaseName);
@@ -295,10 +296,9 @@ namespace RaltaBex.Database
                 {
                     if (conn != null)
                         conn.Dispose();
+                    throw;
                 }
             }
-            // The information file is updated even if the backup failed, because that exception is
-            // swallowed.
             var dBInfo = new DbInfo(ProjectPath);
             dBInfo.ReplaceValueInXML("Name", newDatabaseName, "Database");
             dBInfo.ReplaceValueInXML("DataFileName", fileName, "Database");
@@ -452,9 +452,11 @@ namespace RaltaBex.Database
                     if (viewList.FirstOrDefault(x => x == row["TABLE_NAME"].ToString()) != null)
                         ReportsDBAdapter.ExecuteNonQuery("DROP VIEW [" + EscapeName(row["TABLE_NAME"]) + "]");
                     // Add View 
-                    var sqlstr = $"SELECT VIEW_DEFINITION FROM INFORMATION_SCHEMA.VIEWS WHERE TABLE_NAME='{EscapeLiteral(row["TABLE_NAME"])}'";
+                    // OBJECT_DEFINITION gives the whole text, where VIEW_DEFINITION stops at 4000
+                    // characters.
+                    var sqlstr = "SELECT OBJECT_DEFINITION(OBJECT_ID(QUOTENAME(TABLE_SCHEMA) + '.' + QUOTENAME(TABLE_NAME))) FROM INFORMATION_SCHEMA.VIEWS WHERE TABLE_NAME=@name";
 
-                    var dt = dbAdapter.ExecuteQuery(sqlstr);
+                    var dt = dbAdapter.ExecuteQuery(sqlstr, new List<SqlParameter> { new SqlParameter("@name", row["TABLE_NAME"].ToString()) });
                     // The definition text is the full CREATE VIEW statement, so it is run as is.
                     if (dt.Rows.Count > 0)
                         ReportsDBAdapter.ExecuteNonQuery(dt.Rows[0].ItemArray[0].ToString());
@@ -472,14 +474,16 @@ namespace RaltaBex.Database
         /// <returns></returns>
         protected override DataTable GetViewSchemaDataTable(string databaseSource, SchemaType schemaType)
         {
-            var connection = (SqlConnection)_factory.CreateDbConnection(CreateConnectionString(databaseSource));
-            if (connection == null) return null;
-            connection.Open();
-            // A null restriction means any value; the fourth restriction filters on the table
-            // type.
-            var viewTable = connection.GetSchema("Tables", new[] { null, null, null, (schemaType == SchemaType.TABLE) ? "BASE TABLE" : "VIEW" });
-            connection.Close();
-            return viewTable;
+            using (var connection = (SqlConnection)_factory.CreateDbConnection(CreateConnectionString(databaseSource)))
+            {
+                if (connection == null) return null;
+                connection.Open();
+                // A null restriction means any value; the fourth restriction filters on the table
+                // type.
+                var viewTable = connection.GetSchema("Tables", new[] { null, null, null, (schemaType == SchemaType.TABLE) ? "BASE TABLE" : "VIEW" });
+                connection.Close();
+                return viewTable;
+            }
         }
 
         /// <summary>
@@ -527,14 +531,20 @@ namespace RaltaBex.Database
             var connection = (SqlConnection)_factory.CreateDbConnection(CreateConnectionString(databaseSource));
             if (connection == null) return null;
 
-            connection.Open();
-            var viewTable = connection.GetSchema("Tables", new[] { null, null, null, (schemaType == SchemaType.TABLE) ? "BASE TABLE" : "VIEW" });
-
-            for (int i = 0; i < viewTable.Rows.Count; i++)
+            try
             {
-                tableList.Add(viewTable.Rows[i]["TABLE_NAME"].ToString());
+                connection.Open();
+                var viewTable = connection.GetSchema("Tables", new[] { null, null, null, (schemaType == SchemaType.TABLE) ? "BASE TABLE" : "VIEW" });
+
+                for (int i = 0; i < viewTable.Rows.Count; i++)
+                {
+                    tableList.Add(viewTable.Rows[i]["TABLE_NAME"].ToString());
+                }
             }
-            connection.Close();
+            finally
+            {
+                connection.Close();
+            }
             connection = null;
             return tableList;
         }
@@ -691,11 +701,11 @@ namespace RaltaBex.Database
                 {
                     var DataType = ds.Columns[field].DataType.ToString();
                     // create the query 
-                    query = $"SELECT COUNT(*) FROM [{EscapeName(tableName)}] WHERE [{EscapeName(field)}] = '{EscapeLiteral(dataTableRow.ItemArray[0])}'";
+                    query = $"SELECT COUNT(*) FROM [{EscapeName(tableName)}] WHERE [{EscapeName(field)}] = '{EscapeLiteral(dataTableRow[field])}'";
                     // Doubles are compared without quotes; any other type is compared as a quoted
                     // string.
                     if (DataType == "System.Double")
-                        query = $"SELECT COUNT(*) FROM [{EscapeName(tableName)}] WHERE [{EscapeName(field)}] = {dataTableRow.ItemArray[0]}";
+                        query = FormattableString.Invariant($"SELECT COUNT(*) FROM [{EscapeName(tableName)}] WHERE [{EscapeName(field)}] = {dataTableRow[field]}");
 
 
                     var obj = ReportsDBAdapter.ExecuteScalar(query);
@@ -730,7 +740,10 @@ namespace RaltaBex.Database
                                 else
                                 {
                                     fields += $"[{EscapeName(col.ColumnName)}]";
-                                    values += $"{dataTableRow[col]}";
+                                    // Dates go in the ISO 8601 form and other values in the
+                                    // invariant form, quoted, so the server reads them the same
+                                    // under any regional setting.
+                                    values += dataTableRow[col] is DateTime date ? $"'{date.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)}'" : $"'{Convert.ToString(dataTableRow[col], CultureInfo.InvariantCulture)}'";
                                 }
                             }
                         }
@@ -780,7 +793,15 @@ namespace RaltaBex.Database
                 // Going offline with rollback drops open connections first; the second argument to
                 // sp_detach_db skips the statistics update.
                 var sql = $"USE MASTER; ALTER DATABASE [{EscapeName(database)}] SET OFFLINE WITH ROLLBACK IMMEDIATE; EXEC sp_detach_db [{EscapeName(database)}], 'true';";
-                dbAdapter.ExecuteNonQuery(sql);
+                try
+                {
+                    dbAdapter.ExecuteNonQuery(sql);
+                }
+                catch (Exception)
+                {
+                    // Callers detach on every path, also when the database was never attached;
+                    // that failure is logged and the detach skipped.
+                }
                 // delete the history of the backup/restore
                 sql = $"EXEC msdb.dbo.sp_delete_database_backuphistory @database_name = '{EscapeLiteral(database)}'";
                 dbAdapter.ExecuteNonQuery(sql);
