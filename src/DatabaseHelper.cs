@@ -145,18 +145,23 @@ namespace RaltaBex
 
             DatabaseFactories.GetDataBuilderFactory(GlobalDataSingleton.GetInstance().DatabaseType).LockDatabase(true);
             
-            //for each query in the table, run the sql.  If the query returns 0 rows, delete the tree view.
-            foreach (DataRow row in queryTable.Rows)
+            try
             {
-                if (_databaseAdapter.ExecuteQuery(row["SQLstr"].ToString()).Rows.Count >= 1)
-                    continue;
+                //for each query in the table, run the sql.  If the query returns 0 rows, delete the tree view.
+                foreach (DataRow row in queryTable.Rows)
+                {
+                    if (_databaseAdapter.ExecuteQuery(row["SQLstr"].ToString()).Rows.Count >= 1)
+                        continue;
 
-                string updateStringSql = string.Format("UPDATE [Stored Queries] SET [Stored Queries].TreeView1 = '' WHERE [Stored Queries].ID='{0}'", row["ID"]);
+                    string updateStringSql = string.Format("UPDATE [Stored Queries] SET [Stored Queries].TreeView1 = '' WHERE [Stored Queries].ID='{0}'", row["ID"]);
                 
-                _databaseAdapter.ExecuteNonQuery(updateStringSql);
+                    _databaseAdapter.ExecuteNonQuery(updateStringSql);
+                }
             }
-
-            DatabaseFactories.GetDataBuilderFactory(GlobalDataSingleton.GetInstance().DatabaseType).LockDatabase(false);
+            finally
+            {
+                DatabaseFactories.GetDataBuilderFactory(GlobalDataSingleton.GetInstance().DatabaseType).LockDatabase(false);
+            }
 
             return true;
         }

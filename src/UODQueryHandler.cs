@@ -26,37 +26,48 @@ namespace RaltaBex
         {
             DatabaseAdapter databaseAdapter = new DatabaseAdapter(_dataBuilder.CreateConnectionString(_dataBuilder.ReportsDatabaseName),
                 DatabaseFactories.GetFactory(GlobalDataSingleton.GetInstance().DatabaseType));
-            if (databaseAdapter.Open())
+            try
             {
-                //Get the required subqueries and run all of them first
-                foreach (KeyValuePair<string, string> keyValuePair in _listIdsNames)
+                if (databaseAdapter.Open())
                 {
-                    int reportId;
-                    // Ids that are not integers are skipped, which also keeps the id safe to
-                    // concatenate into the SQL text.
-                    if (!int.TryParse(keyValuePair.Key, out reportId))
+                    //Get the required subqueries and run all of them first
+                    foreach (KeyValuePair<string, string> keyValuePair in _listIdsNames)
                     {
-                        continue;
-                    }
-                    string subqueries = databaseAdapter.ExecuteScalar("SELECT SubQueries FROM [Stored Reports] WHERE ID= " + reportId + " " + "AND TYPE='UOD'").ToString();
-                    // SubQueries holds names in brackets, e.g. "[A][B]" becomes "A,B" and then
-                    // splits into A and B.
-                    string[] arrayQueryList = subqueries.Replace("][", ",").Trim(new char[] { ']', '[' }).Split(',');
-
-                    foreach (string subquery in arrayQueryList)
-                    {
-                        if (!string.IsNullOrEmpty(subquery))
+                        int reportId;
+                        // Ids that are not integers are skipped, which also keeps the id safe to
+                        // concatenate into the SQL text.
+                        if (!int.TryParse(keyValuePair.Key, out reportId))
                         {
-                            // Single quotes in the name are doubled so the name stays inside the
-                            // SQL string literal.
-                            string sSql = databaseAdapter.ExecuteScalar(
-                                string.Format("SELECT SQLStr FROM [Stored Queries] WHERE Name ='{0}'", subquery.Replace("'", "''"))).ToString();
-                            databaseAdapter.ExecuteNonQuery(sSql);
+                            continue;
+                        }
+                        string subqueries = Convert.ToString(databaseAdapter.ExecuteScalar("SELECT SubQueries FROM [Stored Reports] WHERE ID= " + reportId + " " + "AND TYPE='UOD'"));
+                        // SubQueries holds names in brackets, e.g. "[A][B]" becomes "A,B" and then
+                        // splits into A and B.
+                        string[] arrayQueryList = subqueries.Replace("][", ",").Trim(new char[] { ']', '[' }).Split(',');
+
+                        foreach (string subquery in arrayQueryList)
+                        {
+                            if (!string.IsNullOrEmpty(subquery))
+                            {
+                                // Single quotes in the name are doubled so the name stays inside
+                                // the SQL string literal.
+                                string sSql = Convert.ToString(databaseAdapter.ExecuteScalar(
+                                    string.Format("SELECT SQLStr FROM [Stored Queries] WHERE Name ='{0}'", subquery.Replace("'", "''"))));
+                                databaseAdapter.ExecuteNonQuery(sSql);
+                            }
                         }
                     }
+                    databaseAdapter.Close();
+                    _dataBuilder.PostEvaluationTableUpdates();
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+            finally
+            {
                 databaseAdapter.Close();
-                _dataBuilder.PostEvaluationTableUpdates();
             }
             _changeValueAction.Invoke();
         }

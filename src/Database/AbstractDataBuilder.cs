@@ -461,31 +461,37 @@ namespace RaltaBex.Database
             var Adapter = new DatabaseAdapter(CreateConnectionString(destinationDatabase), _factory);
             if (Adapter.Open())
             {
-                List<string> keyTables = GetKeyTablesList(sourceDatabase);
-                foreach (var table in GetSchemaList(sourceDatabase, SchemaType.TABLE))
+                try
                 {
-                    var check = keyTables.FirstOrDefault(x => x == table);
-                    if (check == null)
+                    List<string> keyTables = GetKeyTablesList(sourceDatabase);
+                    foreach (var table in GetSchemaList(sourceDatabase, SchemaType.TABLE))
                     {
-                        var check2 = resultSet.FirstOrDefault(x => x == table);
-                        if (check2 != null)
+                        var check = keyTables.FirstOrDefault(x => x == table);
+                        if (check == null)
                         {
-                            Adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
-                        }
+                            var check2 = resultSet.FirstOrDefault(x => x == table);
+                            if (check2 != null)
+                            {
+                                Adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
+                            }
 
-                        string sql = GetImportTableQuery(table, sourceDatabase);
-                        // LstTrend is imported in ID order so its rows keep their sequence.
-                        if (table == "LstTrend")
-                        {
-                            sql += " ORDER BY ID ASC";
+                            string sql = GetImportTableQuery(table, sourceDatabase);
+                            // LstTrend is imported in ID order so its rows keep their sequence.
+                            if (table == "LstTrend")
+                            {
+                                sql += " ORDER BY ID ASC";
+                            }
+                            Adapter.ExecuteNonQuery(sql);
                         }
-                        Adapter.ExecuteNonQuery(sql);
                     }
                 }
-                // When the destination cannot be opened, nothing is imported and the method still
-                // returns true.
-                Adapter.Close();
+                finally
+                {
+                    Adapter.Close();
+                }
             }
+            // When the destination cannot be opened, nothing is imported and the method still
+            // returns true.
             return true;
         }
 
@@ -534,28 +540,34 @@ namespace RaltaBex.Database
             var Adapter = new DatabaseAdapter(CreateConnectionString(destinationDatabase), _factory);
             if (Adapter.Open())
             {
-                //should not include keyTables
-                List<string> keyTables = GetKeyTablesList(sourceDatabase);
-                foreach (var table in listSource)
+                try
                 {
-                    var check = keyTables.FirstOrDefault(x => x == table);
-                    if (check == null)
+                    //should not include keyTables
+                    List<string> keyTables = GetKeyTablesList(sourceDatabase);
+                    foreach (var table in listSource)
                     {
-                        var check2 = resultSet.FirstOrDefault(x => x == table);
-                        if (check2 != null)
+                        var check = keyTables.FirstOrDefault(x => x == table);
+                        if (check == null)
                         {
-                            Adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
-                        }
+                            var check2 = resultSet.FirstOrDefault(x => x == table);
+                            if (check2 != null)
+                            {
+                                Adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
+                            }
 
-                        string sql = GetImportTableQuery(table, sourceDatabase);
-                        if (table == "LstTrend")
-                        {
-                            sql += " ORDER BY ID ASC";
+                            string sql = GetImportTableQuery(table, sourceDatabase);
+                            if (table == "LstTrend")
+                            {
+                                sql += " ORDER BY ID ASC";
+                            }
+                            Adapter.ExecuteNonQuery(sql);
                         }
-                        Adapter.ExecuteNonQuery(sql);
                     }
                 }
-                Adapter.Close();
+                finally
+                {
+                    Adapter.Close();
+                }
             }
             return true;
         }
