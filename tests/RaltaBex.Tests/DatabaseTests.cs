@@ -1,38 +1,25 @@
-using System;
 using System.IO;
 using DatabaseCommon;
 using Xunit;
 
 namespace RaltaBex.Tests
 {
-    public class DatabaseTests : IDisposable
+    public class DatabaseTests
     {
-        // No server listens on this pipe; named pipes fail at once where TCP retries until the
-        // connection timeout.
+        // A local server over named pipes, which fail at once here (TCP would retry until the
+        // connection timeout), so creating a database on it fails.
         private const string NoServer = "np:127.0.0.1";
-
-        private readonly string _databaseDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-
-        public DatabaseTests()
-        {
-            Directory.CreateDirectory(_databaseDir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_databaseDir, true);
-        }
 
         [Fact]
         public void UserDatabaseCreationThatFailsReturnsFalse()
         {
-            Assert.False(new Icarus_UserBuilder(NoServer, _databaseDir, "Icarus_User120").CreateDatabase());
+            Assert.False(new Icarus_UserBuilder(NoServer, Path.GetTempPath(), "Icarus_User120").CreateDatabase());
         }
 
         [Fact]
         public void TrendDatabaseCreationThatFailsReturnsFalse()
         {
-            Assert.False(new TrendingBuilder(NoServer, _databaseDir, "IC_TREND120").CreateDatabase());
+            Assert.False(new TrendingBuilder(NoServer, Path.GetTempPath(), "IC_TREND120").CreateDatabase());
         }
     }
 }
