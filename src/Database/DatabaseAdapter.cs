@@ -135,12 +135,13 @@ namespace RaltaBex.Database
             }
             catch (Exception ex)
             {
-                // Errors are logged, with the first [bracketed] name as a hint, and rethrown.
+                // Errors are only logged, with the first [bracketed] name as a hint, and reported
+                // as 0 rows affected. Callers cannot tell a failure from no change.
                 int start = query.IndexOf('[');
                 int end = query.IndexOf(']');
                 string tableName = start >= 0 && end > start ? query.Substring(start, end - start + 1) : string.Empty;
                 WriteLog.AddLog(ex.Message + "\n" + "Query: " + tableName + "\n" + query);
-                throw;
+                return 0;
             }
         }
 

@@ -793,15 +793,7 @@ namespace RaltaBex.Database
                 // Going offline with rollback drops open connections first; the second argument to
                 // sp_detach_db skips the statistics update.
                 var sql = $"USE MASTER; ALTER DATABASE [{EscapeName(database)}] SET OFFLINE WITH ROLLBACK IMMEDIATE; EXEC sp_detach_db [{EscapeName(database)}], 'true';";
-                try
-                {
-                    dbAdapter.ExecuteNonQuery(sql);
-                }
-                catch (Exception)
-                {
-                    // Callers detach on every path, also when the database was never attached;
-                    // that failure is logged and the detach skipped.
-                }
+                dbAdapter.ExecuteNonQuery(sql);
                 // delete the history of the backup/restore
                 sql = $"EXEC msdb.dbo.sp_delete_database_backuphistory @database_name = '{EscapeLiteral(database)}'";
                 dbAdapter.ExecuteNonQuery(sql);
