@@ -652,7 +652,7 @@ namespace RaltaBex.Global
         }
 
         //Doubles single quotes so a value can sit inside a quoted literal
-        private static string EscapeSqlLiteral(string value)
+        internal static string EscapeSqlLiteral(string value)
         {
             // Null passes through unchanged.
             return value == null ? null : value.Replace("'", "''");

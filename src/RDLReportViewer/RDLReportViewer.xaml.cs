@@ -327,7 +327,7 @@ namespace RaltaBex.RDLReportViewer
                 foreach (var kv in ReportLists)
                 {
 
-                    string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", kv.Value.Key == null ? kv.Value.Key : kv.Value.Key.Replace("'", "''"));
+                    string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", GlobalDataSingleton.EscapeSqlLiteral(kv.Value.Key));
              
                     var templateName = databaseAdapter.ExecuteScalar(templateNameQuery);
                     LoadReportData(ref databaseAdapter, templateName.ToString(), kv.Value.Key, isNew);
@@ -349,7 +349,7 @@ namespace RaltaBex.RDLReportViewer
             {
 
                 // The ID is quoted and single quotes are doubled before it goes into the SQL text.
-                string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", id == null ? id : id.Replace("'", "''"));
+                string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", GlobalDataSingleton.EscapeSqlLiteral(id));
                             // ExecuteScalar returns the template name used both as the .RDL file
                             // name and as the data-source name in LoadReportData.
                             _reportName = databaseAdapter.ExecuteScalar(templateNameQuery).ToString();
@@ -459,7 +459,7 @@ namespace RaltaBex.RDLReportViewer
                         case "repdesc":
                             // As in the template query, the ID is quoted and its single quotes are
                             // doubled.
-                            queryString = string.Format("SELECT [Prompt] FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", id == null ? id : id.Replace("'", "''"));
+                            queryString = string.Format("SELECT [Prompt] FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", GlobalDataSingleton.EscapeSqlLiteral(id));
                             break;
 
                         case "currency":
