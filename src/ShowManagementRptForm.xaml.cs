@@ -226,7 +226,7 @@ namespace RaltaBex
                             cellValue = d.ToString(formatArray[i]);
                         }
                     }
-                    ((dynamic)ge).Str = cellValue;
+                    ge.Str = cellValue;
 
                 }
                 _dataGridItemsSource.Add(ge);
@@ -416,23 +416,23 @@ namespace RaltaBex
             }
 
             String sProjectName = String.Empty;
-            String sProjectPath = String.Empty;
-            // Takes the last two path parts as project folder and project name, ignoring a
-            // trailing backslash; e.g. "C:\Proj\Run\" gives path "Run" and name "Proj".
+            String sScenarioName = String.Empty;
+            // Takes the last two path parts as scenario name and project name, ignoring a
+            // trailing backslash; e.g. "C:\Proj\Run\" gives scenario "Run" and name "Proj".
             String[] sPaths = productInfo.ProjectPath.Split('\\');
             if (sPaths[sPaths.Length - 1] == String.Empty)
             {
-                sProjectPath = sPaths[sPaths.Length - 2];
+                sScenarioName = sPaths[sPaths.Length - 2];
                 sProjectName = sPaths[sPaths.Length - 3];
             }
             else
             {
-                sProjectPath = sPaths[sPaths.Length - 1];
+                sScenarioName = sPaths[sPaths.Length - 1];
                 sProjectName = sPaths[sPaths.Length - 2];
             }
 
             string fileName = Path.Combine(productInfo.ProjectPath, "ManagementReports.xlsx");
-            FlexcelWriter fw = new FlexcelWriter(sProjectName, sProjectPath, fileName, productName);
+            FlexcelWriter fw = new FlexcelWriter(sProjectName, sScenarioName, fileName, productName);
             foreach (var vKeyValuePair in _DiclisIds)
             {
                 KeyValuePair<string, string> kvPair = vKeyValuePair.Value;

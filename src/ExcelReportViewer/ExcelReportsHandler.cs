@@ -129,7 +129,7 @@ namespace RaltaBex.ExcelReportViewer
             return true;
         }
 
-        private List<string> _listExcelCustomProperites = new List<string>() { 
+        private List<string> _listExcelCustomProperties = new List<string>() { 
             "Project Title", "Project Location", "Estimate Date",
             "Prepared By","Currency", "Project Name",
             "Scenario Name", "Job Number", "Project Directory",
@@ -245,16 +245,16 @@ namespace RaltaBex.ExcelReportViewer
             /// <summary>
             /// is Dependent.
             /// </summary>
-            private bool _isDepenedent;
-            public bool IsDepenedent
+            private bool _isDependent;
+            public bool IsDependent
             {
                 get
                 {
-                    return _isDepenedent;
+                    return _isDependent;
                 }
                 set
                 {
-                    _isDepenedent = value;
+                    _isDependent = value;
                 }
             }
 
@@ -281,7 +281,7 @@ namespace RaltaBex.ExcelReportViewer
 
         public const string REPORTS_WS = "Report List";
 
-        private const int MAX_WORKSHEETNMAE_LIMIT = 31;
+        private const int MAX_WORKSHEETNAME_LIMIT = 31;
 
         private List<KeyValuePair<string, string>> _listIdsNames;
         private int _appendSheetCount;
@@ -348,7 +348,7 @@ namespace RaltaBex.ExcelReportViewer
 
                         // A report with no non-empty sub-queries counts as dependent, so it is
                         // never listed as empty in ExportToExcel.
-                        reportItem.IsDepenedent = true;
+                        reportItem.IsDependent = true;
                         // Bracketed lists such as "[a][b]" become { "a", "b" }; an empty field
                         // gives a single empty string, not an empty array.
                         reportItem.SubQueries = dataTable.Rows[0].ItemArray[5].ToString().Replace("][", ",").Trim(new char[] { ']', '[' }).Split(',');
@@ -356,7 +356,7 @@ namespace RaltaBex.ExcelReportViewer
                         {
                             if (!string.IsNullOrEmpty(query))
                             {
-                                reportItem.IsDepenedent = false;
+                                reportItem.IsDependent = false;
                             }
                         }
 
@@ -424,7 +424,7 @@ namespace RaltaBex.ExcelReportViewer
             DatabaseAdapter databaseAdapter = new DatabaseAdapter(_dataBuilder.CreateConnectionString(_dataBuilder.ReportsDatabaseName), _factory);
             if (databaseAdapter.Open())
             {
-                foreach (string item in _listExcelCustomProperites)
+                foreach (string item in _listExcelCustomProperties)
                 {
                     object value = null;
                     switch (item)
@@ -498,7 +498,7 @@ namespace RaltaBex.ExcelReportViewer
                     {
                         if (item.PostProcedure == "MacroSet_4")
                         {
-                            ExportToMultipleWorsheets(ref databaseAdapter, item);
+                            ExportToMultipleWorksheets(ref databaseAdapter, item);
                         }
                         else
                         {
@@ -530,11 +530,11 @@ namespace RaltaBex.ExcelReportViewer
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(new System.Action(() =>
                     {
-                        EmptryReportListForm emptryReportForm = new EmptryReportListForm(_listEmptyReports)
+                        EmptyReportListForm emptyReportForm = new EmptyReportListForm(_listEmptyReports)
                         {
                             Owner = System.Windows.Application.Current.MainWindow.IsActive ? System.Windows.Application.Current.MainWindow : null
                         };
-                        emptryReportForm.ShowDialog();
+                        emptyReportForm.ShowDialog();
                     }), System.Windows.Threading.DispatcherPriority.Send);
                 }
 
@@ -570,7 +570,7 @@ namespace RaltaBex.ExcelReportViewer
             }
         }
 
-        private void ExportToMultipleWorsheets(ref DatabaseAdapter databaseAdapter, ReportInfo reportItem)
+        private void ExportToMultipleWorksheets(ref DatabaseAdapter databaseAdapter, ReportInfo reportItem)
         {
             if (string.IsNullOrEmpty(reportItem.SheetName) || string.IsNullOrEmpty(reportItem.TemplateName))
             {
@@ -793,7 +793,7 @@ namespace RaltaBex.ExcelReportViewer
                 }
 
                 // Empty reports are listed for the warning dialog and get no sheet.
-                if (isEmptyTable && reportItem.IsDepenedent == false)
+                if (isEmptyTable && reportItem.IsDependent == false)
                 {
                     _listEmptyReports.Add(reportItem.TreeViewPath);
                     return;
@@ -899,9 +899,9 @@ namespace RaltaBex.ExcelReportViewer
                 {
                     sheetName = sheetName.Substring(0, indexOfBy);
                 }
-                if (sheetName.Length > MAX_WORKSHEETNMAE_LIMIT)
+                if (sheetName.Length > MAX_WORKSHEETNAME_LIMIT)
                 {
-                    sheetName = sheetName.Substring(0, MAX_WORKSHEETNMAE_LIMIT);
+                    sheetName = sheetName.Substring(0, MAX_WORKSHEETNAME_LIMIT);
                 }
                 _xlFile.SheetName = AssignSheetName(sheetName);
                 _listWS.Add(new KeyValuePair<string, string>(_xlFile.SheetName, reportItem.Name + ": " + name));
@@ -1021,7 +1021,7 @@ namespace RaltaBex.ExcelReportViewer
         private void CreateStyles()
         {
             TFlxFont defaultFont = _xlFile.GetDefaultFontNormalStyle;
-            defaultFont.Name = "Calibri";
+            defaultFont.Name = FONT_STYLE;
             // Size20 is in twentieths of a point, so 200 means 10 pt.
             defaultFont.Size20 = 200;
             _xlFile.SetFont(0, defaultFont);
@@ -1060,7 +1060,7 @@ namespace RaltaBex.ExcelReportViewer
         {
 
             int count = 1;
-            if (sheetName.Length > MAX_WORKSHEETNMAE_LIMIT)
+            if (sheetName.Length > MAX_WORKSHEETNAME_LIMIT)
             {
                 // Names over 31 characters keep their "(...)" suffix and cut the text before it
                 // instead, so a 40-character base with "(3)" becomes 28 characters plus "(3)".
@@ -1071,12 +1071,12 @@ namespace RaltaBex.ExcelReportViewer
                 {
                     String[] strlist = sheetName.Split('(');
                     strlist[1] = "(" + strlist[1];
-                    strlist[0] = strlist[0].Substring(0, MAX_WORKSHEETNMAE_LIMIT - strlist[1].Length);
+                    strlist[0] = strlist[0].Substring(0, MAX_WORKSHEETNAME_LIMIT - strlist[1].Length);
                     sheetName = strlist[0] + strlist[1];
                 }
                 else
                 {
-                    sheetName = sheetName.Substring(0, MAX_WORKSHEETNMAE_LIMIT);
+                    sheetName = sheetName.Substring(0, MAX_WORKSHEETNAME_LIMIT);
                 }
             }
             var reportNamePair = _listWS.FirstOrDefault(stringToCheck => stringToCheck.Key.Equals(sheetName));
@@ -1090,7 +1090,7 @@ namespace RaltaBex.ExcelReportViewer
                     // A duplicate name that already ends in "(n)" gets its number bumped; the base
                     // is the text before the last "(", so a name with ")" but no "(" would throw
                     // here.
-                    string currnetName = sheetName.Substring(0, indexOfOpenParen);
+                    string currentName = sheetName.Substring(0, indexOfOpenParen);
                     int parseSheetNumber;
                     if (int.TryParse(sheetName.Substring(indexOfOpenParen + 1, indexOfCloseParen - indexOfOpenParen - 1), out parseSheetNumber))
                     {
@@ -1099,11 +1099,11 @@ namespace RaltaBex.ExcelReportViewer
                         // dropped from the base to keep the length the same as before the bump.
                         if (parseSheetNumber == 10)
                         {
-                            sheetName = currnetName.Substring(0, currnetName.Length - 1) + string.Format("({0})", parseSheetNumber.ToString());
+                            sheetName = currentName.Substring(0, currentName.Length - 1) + string.Format("({0})", parseSheetNumber.ToString());
                         }
                         else
                         {
-                            sheetName = currnetName + string.Format("({0})", parseSheetNumber.ToString());
+                            sheetName = currentName + string.Format("({0})", parseSheetNumber.ToString());
                         }
                     }
                     else
@@ -1120,11 +1120,11 @@ namespace RaltaBex.ExcelReportViewer
                     sheetName = sheetName + string.Format("({0})", count);
                 }
                 //Re-check the sheet name has more than 31 chars
-                if (sheetName.Length > MAX_WORKSHEETNMAE_LIMIT)
+                if (sheetName.Length > MAX_WORKSHEETNAME_LIMIT)
                 {
                     String[] strlist = { sheetName.Substring(0, sheetName.LastIndexOf('(')), sheetName.Substring(sheetName.LastIndexOf('(') + 1) };
                     strlist[1] = "(" + strlist[1];
-                    strlist[0] = strlist[0].Substring(0, MAX_WORKSHEETNMAE_LIMIT - strlist[1].Length);
+                    strlist[0] = strlist[0].Substring(0, MAX_WORKSHEETNAME_LIMIT - strlist[1].Length);
                     sheetName = strlist[0] + strlist[1];
                 }
 

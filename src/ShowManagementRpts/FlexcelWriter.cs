@@ -110,7 +110,7 @@ namespace RaltaBex.ShowManagementRpts
             TFlxFormat cellFormat = _xlFile.GetStyle(_xlFile.GetBuiltInStyleName(TBuiltInStyle.Normal, 0), true);
             cellFormat.Borders.SetAllBorders(TFlxBorderStyle.Thin, TExcelColor.FromArgb(178, 178, 178));
             cellFormat.Font.Name = FONT_STYLE;
-            cellFormat.Font.Color = TExcelColor.FromIndex(1);
+            cellFormat.Font.Color = TExcelColor.FromIndex(FONT_COLOR);
             cellFormat.HAlignment = THFlxAlignment.general;
             cellFormat.VAlignment = TVFlxAlignment.bottom;
             cellFormat.Indent = 0;
@@ -270,7 +270,7 @@ namespace RaltaBex.ShowManagementRpts
             _xlFile.SetCellFormat(1, 1, 1, 2, _titleStyle);
             _xlFile.SetColWidth(2, 11520);
 
-            int sheetCount = 1;
+            int reportNumber = 1;
             // Sheets from 2 to SheetCount minus 1 are the reports, which skips the index sheet and
             // the trailing Dummy sheet. Row n of the index lists sheet n.
             for (int n = 2; n <= _xlFile.SheetCount - 1; n++)
@@ -279,7 +279,7 @@ namespace RaltaBex.ShowManagementRpts
                 _xlFile.SetCellFormat(n, 2, n, 2, _hyperLink);
 
                 sheetName = _xlFile.GetSheetName(n);
-                _xlFile.SetCellFromString(n, 1, sheetCount.ToString());
+                _xlFile.SetCellFromString(n, 1, reportNumber.ToString());
                 _xlFile.SetCellFromString(n, 2, sheetName);
 
                 // The quotes let the link target sheet names that contain spaces; an apostrophe
@@ -290,7 +290,7 @@ namespace RaltaBex.ShowManagementRpts
 
                 reportLink = null;
                 
-                sheetCount++;
+                reportNumber++;
             }
 
             // Freezes the header row and the first two columns.

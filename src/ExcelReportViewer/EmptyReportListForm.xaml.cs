@@ -8,9 +8,9 @@ namespace RaltaBex.ExcelReportViewer
     /// <summary>
     /// Interaction logic for EmptyReportListForm.xaml
     /// </summary>
-    public partial class EmptryReportListForm : Window
+    public partial class EmptyReportListForm : Window
     {
-        public EmptryReportListForm(List<string> list)
+        public EmptyReportListForm(List<string> list)
         {
             InitializeComponent();
             // The list is shown as given; later changes to it do not refresh the ListBox since
