@@ -33,7 +33,7 @@ namespace RaltaBex
         /// Checked and unchecked both raise this one bubbling event, and the CheckBox is the
         /// source.
         /// </summary>
-        public static readonly RoutedEvent ChecKChangedEvent =
+        public static readonly RoutedEvent CheckChangedEvent =
             EventManager.RegisterRoutedEvent("ChecKChanged", RoutingStrategy.Bubble, typeof(RoutedEventHandler),
                                              typeof(EETreeView));
 
@@ -43,8 +43,8 @@ namespace RaltaBex
 
         public event RoutedEventHandler CheckChanged
         {
-            add { AddHandler(ChecKChangedEvent, value); }
-            remove { RemoveHandler(ChecKChangedEvent, value); }
+            add { AddHandler(CheckChangedEvent, value); }
+            remove { RemoveHandler(CheckChangedEvent, value); }
         }
 
         public event RoutedEventHandler ExpanderChanged
@@ -90,7 +90,7 @@ namespace RaltaBex
             {
                 // Tag is bound to Prompt, the report's description.
                 CurrentDescription = objCheckBox.Tag.ToString();
-                RaiseEvent(new RoutedEventArgs(EETreeView.ChecKChangedEvent, objCheckBox));
+                RaiseEvent(new RoutedEventArgs(EETreeView.CheckChangedEvent, objCheckBox));
             }
         }
 
@@ -100,7 +100,7 @@ namespace RaltaBex
             if (objCheckBox != null)
             {
                 CurrentDescription = "";
-                RaiseEvent(new RoutedEventArgs(EETreeView.ChecKChangedEvent, objCheckBox));
+                RaiseEvent(new RoutedEventArgs(EETreeView.CheckChangedEvent, objCheckBox));
             }
         }
 

@@ -125,7 +125,7 @@ namespace RaltaBex
             return true;
         }
 
-        private void RunningCommand_Executed(object obj)
+        private void RunningCommand_Executed(object arg)
         {
             ImportingMaxValue = 10;
             System.Threading.Tasks.Task.Factory.StartNew(() =>

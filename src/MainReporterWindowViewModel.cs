@@ -318,15 +318,15 @@ namespace RaltaBex
                 {
                     stream.Position = 0;
                 }
-                SerializeDictionary.SerializableDictionary<string, TreeViewModel> treeViewItem
+                SerializeDictionary.SerializableDictionary<string, TreeViewModel> savedTrees
                     = (SerializeDictionary.SerializableDictionary<string, TreeViewModel>)xmlser.Deserialize(stream);
-                if (treeViewItem == null)
+                if (savedTrees == null)
                 {
                     SetTreeViewModels(obj);
                     return;
                 }
 
-                foreach (KeyValuePair<string, TreeViewModel> item in treeViewItem)
+                foreach (KeyValuePair<string, TreeViewModel> item in savedTrees)
                 {
                     // Each saved entry becomes a one-root collection, matching what
                     // SaveSelectionsCommand writes (the first root per type).
@@ -392,9 +392,9 @@ namespace RaltaBex
 
         private void DatabaseInfoCommand_Executed(object obj)
         {
-            DatabaseInfoWindow dbInforWindow = new DatabaseInfoWindow(GlobalDataSingleton.GetInstance().ProjectPath);
-            dbInforWindow.Owner = Application.Current.MainWindow;
-            dbInforWindow.ShowDialog();
+            DatabaseInfoWindow dbInfoWindow = new DatabaseInfoWindow(GlobalDataSingleton.GetInstance().ProjectPath);
+            dbInfoWindow.Owner = Application.Current.MainWindow;
+            dbInfoWindow.ShowDialog();
         }
         #endregion DatabaseInfoCommand Command//
 
@@ -464,7 +464,7 @@ namespace RaltaBex
 
         private bool OpenTrendDataCommand_CanExecute(object arg)
         {
-            return TrendingData.IsTrendDataAvaliable();
+            return TrendingData.IsTrendDataAvailable();
         }
 
         private void OpenTrendDataCommand_Executed(object obj)
@@ -474,27 +474,27 @@ namespace RaltaBex
         #endregion OpenTrendDataCommand Command//
 
         #region ClearAllTrendsCommand Command
-        ICommand _clearAllTrendssCommand;
+        ICommand _clearAllTrendsCommand;
         public ICommand ClearAllTrendsCommand
         {
             get
             {
-                if (_clearAllTrendssCommand == null)
+                if (_clearAllTrendsCommand == null)
                 {
-                    _clearAllTrendssCommand = new RelayCommand(ClearAllTrendsCommand_Executed, ClearAllTrendsCommand_CanExecute);
+                    _clearAllTrendsCommand = new RelayCommand(ClearAllTrendsCommand_Executed, ClearAllTrendsCommand_CanExecute);
                 }
-                return _clearAllTrendssCommand;
+                return _clearAllTrendsCommand;
             }
         }
 
         private bool ClearAllTrendsCommand_CanExecute(object arg)
         {
-            return TrendingData.IsTrendDataAvaliable();
+            return TrendingData.IsTrendDataAvailable();
         }
 
         private void ClearAllTrendsCommand_Executed(object obj)
         {
-            TrendingData.ClearTrandData();
+            TrendingData.ClearTrendData();
         }
         #endregion ClearAllTrendsCommand Command//
 
@@ -646,16 +646,16 @@ namespace RaltaBex
         #endregion ExpanderChangedCommand Command//
 
         #region SaveSelectionsCommand Command
-        ICommand _saveselectionssCommand;
+        ICommand _saveSelectionsCommand;
         public ICommand SaveSelectionsCommand
         {
             get
             {
-                if (_saveselectionssCommand == null)
+                if (_saveSelectionsCommand == null)
                 {
-                    _saveselectionssCommand = new RelayCommand(SaveSelectionsCommand_Executed, SaveSelectionsCommand_CanExecute);
+                    _saveSelectionsCommand = new RelayCommand(SaveSelectionsCommand_Executed, SaveSelectionsCommand_CanExecute);
                 }
-                return _saveselectionssCommand;
+                return _saveSelectionsCommand;
             }
         }
 
@@ -826,7 +826,7 @@ namespace RaltaBex
 
         private bool CanReportsExecute()
         {
-            bool flag = true;
+            bool canExecute = true;
             string state = DatabaseFactories.GetDataBuilderFactory(GlobalDataSingleton
                 .GetInstance().DatabaseType).GetDatabaseState();
             // State "Y" triggers a reload under a lock before running; any state other than "E"
@@ -841,9 +841,9 @@ namespace RaltaBex
             }
             if (state == "E")
             {
-                flag = false;
+                canExecute = false;
             }
-            return flag;
+            return canExecute;
         }
 
         private void UpdateReporter()

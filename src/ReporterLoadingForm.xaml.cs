@@ -13,8 +13,8 @@ namespace RaltaBex
             this.Loaded += new RoutedEventHandler(ReporterLoadingForm_Loaded);
             // The view model gets Close so it can end this modal dialog itself when loading
             // completes.
-            ReporterLoadingViewModel dummy = new ReporterLoadingViewModel(this.Close);
-            this.DataContext = dummy;
+            ReporterLoadingViewModel viewModel = new ReporterLoadingViewModel(this.Close);
+            this.DataContext = viewModel;
             InitializeComponent();
         }
 

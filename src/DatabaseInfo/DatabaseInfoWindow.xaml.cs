@@ -13,8 +13,8 @@ namespace RaltaBex.DatabaseInfo
             InitializeComponent();
             // The view model reads the project's database information file when its properties are
             // bound.
-            DatabaseInfoWindowViewModel dbw = new DatabaseInfoWindowViewModel(projectPath);
-            DataContext = dbw;
+            DatabaseInfoWindowViewModel viewModel = new DatabaseInfoWindowViewModel(projectPath);
+            DataContext = viewModel;
         }
     }
 }

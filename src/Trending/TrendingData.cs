@@ -21,8 +21,8 @@ namespace RaltaBex.Trending
 {
     /// <summary>
     /// Keeps trend snapshots: AddTrendData copies the current report values in, ViewTrendData
-    /// renders them to one workbook, ClearTrandData empties them. The two flags cache whether the
-    /// trend database holds rows, so IsTrendDataAvaliable queries it at most once until a caller
+    /// renders them to one workbook, ClearTrendData empties them. The two flags cache whether the
+    /// trend database holds rows, so IsTrendDataAvailable queries it at most once until a caller
     /// resets them.
     /// </summary>
     public static class TrendingData
@@ -147,12 +147,12 @@ namespace RaltaBex.Trending
                                     // column throws InvalidCastException and ends the run. Null or
                                     // empty becomes an empty string, which the insert loop then
                                     // skips.
-                                    string queryStr = (string)databaseAdapter.ExecuteScalar(string.Format("SELECT [{0}] FROM [{1}]", queryField, queryString));
-                                    if (string.IsNullOrEmpty(queryStr))
+                                    string fieldValue = (string)databaseAdapter.ExecuteScalar(string.Format("SELECT [{0}] FROM [{1}]", queryField, queryString));
+                                    if (string.IsNullOrEmpty(fieldValue))
                                     {
-                                        queryStr = string.Empty;
+                                        fieldValue = string.Empty;
                                     }
-                                    dictQueryFields.Add(queryTableFieldName, new KeyValuePair<object, string>(queryStr, queryFieldType));
+                                    dictQueryFields.Add(queryTableFieldName, new KeyValuePair<object, string>(fieldValue, queryFieldType));
                                 }                                
                             }
                         }
@@ -166,25 +166,25 @@ namespace RaltaBex.Trending
                         // Construct query to insert in primary key Id and all values into appropriate trend table.                            
                         string insertFieldStr = "ID";
                         string insertValuesStr = id.ToString();
-                        foreach (KeyValuePair<string, KeyValuePair<object, string>> dataQryRow in dictQueryFields)
+                        foreach (KeyValuePair<string, KeyValuePair<object, string>> fieldEntry in dictQueryFields)
                         {
                             // Empty values are left out of the column list, so those columns take
                             // their default or NULL instead of an empty string.
-                            if (string.IsNullOrEmpty(dataQryRow.Value.Key.ToString()))
+                            if (string.IsNullOrEmpty(fieldEntry.Value.Key.ToString()))
                             {
                                 // We don't want to insert empty values into table.
                                 continue;
                             }
-                            insertFieldStr += ", " + dataQryRow.Key;
-                            if (dataQryRow.Value.Value.ToUpper() == "VALUE")
+                            insertFieldStr += ", " + fieldEntry.Key;
+                            if (fieldEntry.Value.Value.ToUpper() == "VALUE")
                             {
                                 // VALUE fields go in unquoted, so the text must already be a valid
                                 // numeric literal under the en-US culture set above.
-                                insertValuesStr += ", " + string.Format("{0}", dataQryRow.Value.Key);
+                                insertValuesStr += ", " + string.Format("{0}", fieldEntry.Value.Key);
                             }
                             else
                             {
-                                insertValuesStr += ", " + string.Format("'{0}'", EscapeSqlLiteral(dataQryRow.Value.Key.ToString()));
+                                insertValuesStr += ", " + string.Format("'{0}'", EscapeSqlLiteral(fieldEntry.Value.Key.ToString()));
                             }
                         }
 
@@ -244,10 +244,10 @@ namespace RaltaBex.Trending
         /// Gets a value indicating if trend data has been added.
         /// </summary>
         /// <returns></returns>
-        public static bool IsTrendDataAvaliable()
+        public static bool IsTrendDataAvailable()
         {
             // The database is queried only when neither flag is set; callers who need a fresh
-            // answer clear both flags first, as ViewTrendData and ClearTrandData do.
+            // answer clear both flags first, as ViewTrendData and ClearTrendData do.
             if (!_isTrendData && !_isTrendDataCheckMade)
             {
                 // Get the default database builder.
@@ -297,7 +297,7 @@ namespace RaltaBex.Trending
             // value.
             _isTrendData = false;
             _isTrendDataCheckMade = false;
-            if (!IsTrendDataAvaliable())
+            if (!IsTrendDataAvailable())
             {
                 MessageBox.Show("There is no data to view.", "Economics Reporter", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -305,7 +305,7 @@ namespace RaltaBex.Trending
 
             // Get the default database builder.
             AbstractDataBuilder ediDataBuilder = DatabaseFactories.GetDataBuilderFactory(GlobalDataSingleton.GetInstance().DatabaseType);
-            // IsTrendDataAvaliable detaches the database in its finally block, so it has to be
+            // IsTrendDataAvailable detaches the database in its finally block, so it has to be
             // created or attached again before reading.
             if (!ediDataBuilder.CreateTrendingDatabase())
             {
@@ -442,13 +442,13 @@ namespace RaltaBex.Trending
         /// <summary>
         /// Clear all trended data from the local trend database.
         /// </summary>
-        internal static void ClearTrandData()
+        internal static void ClearTrendData()
         {
             _isTrendData = false;
             _isTrendDataCheckMade = false;
             // When the table is empty the check returns false, so an empty trend database is never
             // truncated again.
-            if (!IsTrendDataAvaliable())
+            if (!IsTrendDataAvailable())
             {
                 MessageBox.Show("There is no data to clear.", "Economics Reporter", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
