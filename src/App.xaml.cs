@@ -53,9 +53,9 @@ namespace RaltaBex
 
             Global.GlobalDataSingleton global = Global.GlobalDataSingleton.GetInstance();
             string[] args = Environment.GetCommandLineArgs();
-            // Arguments are read only when more than one is given, and never past CommnndLineMax.
+            // Arguments are read only when more than one is given, and never past CommandLineMax.
             // With only the executable path, the global defaults stay in place.
-            for (int i = 0; i < args.Length && (i < global.CommnndLineMax && args.Length > 1); i++)
+            for (int i = 0; i < args.Length && (i < global.CommandLineMax && args.Length > 1); i++)
             {
                 switch (i)
                 {

@@ -45,7 +45,7 @@ namespace RaltaBex
                 {
                     // Only the expanded "Excel" branch supplies reports to run; every other
                     // top-level entry is ignored.
-                    if (kvp.Key.ToString() != "Excel" || !kvp.Value.IsExpanded) continue;
+                    if (kvp.Key != "Excel" || !kvp.Value.IsExpanded) continue;
 
                     GetSaveReportNamesAndIds(kvp.Value, list);
                 }

@@ -146,26 +146,26 @@ namespace RaltaBex
             ListNames = new System.Collections.Generic.List<string>();
 
             RunningReportForm reportForm = (RunningReportForm)obj;
-            var ReportLists = reportForm.ReportLists;
-            RunningReportsTotalCount = ReportLists.Count;
+            var reportLists = reportForm.ReportLists;
+            RunningReportsTotalCount = reportLists.Count;
 
             switch (reportForm.ReportsImportType)
             {
                 case ImportType.Standard:
                     // A new table cache is made per run, so data loaded in an earlier run is
                     // fetched again.
-                    GlobalDataSingleton.GetInstance().SelectedReportDatables = new Dictionary<string, DataTable>();
+                    GlobalDataSingleton.GetInstance().SelectedReportDataTables = new Dictionary<string, DataTable>();
 
                     System.Threading.Tasks.Task.Factory.StartNew(() =>
                     {
-                        foreach (var item in ReportLists)
+                        foreach (var item in reportLists)
                         {
                             // Progress comes from the dictionary key plus one. This assumes keys
                             // run 0..Count-1; for 3 reports the keys 0,1,2 show 1,2,3 of 3.
                             RunningReportsCount = item.Key + 1;
                             RunningInformation = item.Value.Value + ": retrieving data from database..";
 
-                            if (!GlobalDataSingleton.GetInstance().SelectedReportDatables.ContainsKey(item.Value.Key))
+                            if (!GlobalDataSingleton.GetInstance().SelectedReportDataTables.ContainsKey(item.Value.Key))
                             {
                                 GlobalDataSingleton.GetInstance().LoadReportData(item.Value.Key);
                             }
@@ -185,7 +185,7 @@ namespace RaltaBex
                 case ImportType.Excel:
                     // Excel and UOD runs keep the names in list order. ChangeProgressValue indexes
                     // that list by the current count.
-                    foreach (var item in ReportLists)
+                    foreach (var item in reportLists)
                     {
                         listIdsNames.Add(new KeyValuePair<string, string>(item.Value.Key, item.Value.Value));
 
@@ -202,7 +202,7 @@ namespace RaltaBex
                     }).ContinueWith(ShowRunError, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case ImportType.UOD:
-                    foreach (var item in ReportLists)
+                    foreach (var item in reportLists)
                     {
                         listIdsNames.Add(new KeyValuePair<string, string>(item.Value.Key, item.Value.Value));
 
@@ -231,7 +231,7 @@ namespace RaltaBex
         /// </summary>
         private void ChangeProgressValue()
         {
-                RunningInformation = ListNames[Convert.ToInt32(RunningReportsCount)] + ": retrieving data from database..";
+                RunningInformation = ListNames[RunningReportsCount] + ": retrieving data from database..";
                 RunningReportsCount++;
         }
 

@@ -242,7 +242,7 @@ namespace RaltaBex.Database
 
         internal abstract void MergeUserTables(string userDatabasePath, string tableName, string field);
 
-        internal abstract void DetachDatabase(string datatabse, bool async = false);
+        internal abstract void DetachDatabase(string database, bool async = false);
 
         /*================================================================================================*/
         #endregion End Database Creation and Deletion
@@ -356,9 +356,9 @@ namespace RaltaBex.Database
                 {
                     // Re-read for every row. When the run type is ITEM, only AccountSummary is
                     // refreshed.
-                    string RunType = (ReportsDBAdapter.ExecuteScalar(@"SELECT [DESCR] FROM [C] WHERE ORIGIN = 'RUNTYP'")).ToString();
+                    string runType = ReportsDBAdapter.ExecuteScalar(@"SELECT [DESCR] FROM [C] WHERE ORIGIN = 'RUNTYP'").ToString();
 
-                    if ((row["TableName"].ToString() != "AccountSummary") && (RunType == "ITEM"))
+                    if ((row["TableName"].ToString() != "AccountSummary") && (runType == "ITEM"))
                         continue;
 
                     // Truncation comes first so that the stored query refills the table rather

@@ -83,7 +83,7 @@ namespace RaltaBex.Database
                     return null;
                 }
                 _command = _factory.CreateDbCommand(_connection, this.CleanSQLQuery(query));
-                IDbDataAdapter adapter = _factory.CreateDbDataAdapter(_command) ?? null;
+                IDbDataAdapter adapter = _factory.CreateDbDataAdapter(_command);
                 if (adapter == null)
                 {
                     return null;

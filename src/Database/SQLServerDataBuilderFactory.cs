@@ -41,11 +41,11 @@ namespace RaltaBex.Database
             {
                 if (string.IsNullOrEmpty(_databaseServerInfo))
                 {
-                    _databaseServerInfo = RegistryHelper.GetValue(GlobalDataSingleton.GetInstance().Version, "SQL Server Database Info", null);
+                    _databaseServerInfo = RegistryHelper.GetValue(GlobalDataSingleton.GetInstance().InstallDirKey, "SQL Server Database Info", null);
                     if (string.IsNullOrEmpty(_databaseServerInfo))
                     {
                         _databaseServerInfo = "(LocalDB)\\MSSQLLocalDB_EEV12";
-                        RegistryHelper.SetValue(GlobalDataSingleton.GetInstance().Version, "SQL Server Database Info", _databaseServerInfo, Microsoft.Win32.RegistryValueKind.String);
+                        RegistryHelper.SetValue(GlobalDataSingleton.GetInstance().InstallDirKey, "SQL Server Database Info", _databaseServerInfo, Microsoft.Win32.RegistryValueKind.String);
                     }
                 }
                 return _databaseServerInfo;
@@ -112,8 +112,7 @@ namespace RaltaBex.Database
                 using (var cmd = new SqlCommand("SELECT SERVERPROPERTY('InstanceDefaultLogPath') AS 'Log Files'", conn))
                 {
                     conn.Open();
-                    var dataFileDir = cmd.ExecuteScalar().ToString();
-                    return dataFileDir;
+                    return cmd.ExecuteScalar().ToString();
                 }
             }
             catch (Exception)
@@ -689,14 +688,14 @@ namespace RaltaBex.Database
         /// <param name="field">Unique field to test for existence</param>
         internal override void MergeUserTables(string databaseName, string tableName, string field)
         {
-            var _ReportDBAdapter = new DatabaseAdapter(CreateConnectionString(databaseName), _factory);
+            var userDBAdapter = new DatabaseAdapter(CreateConnectionString(databaseName), _factory);
 
-            if (_ReportDBAdapter.Open())
+            if (userDBAdapter.Open())
             {
                 var query = string.Empty; ;
                 // Rows are read through a separate adapter on databaseName but checked against and
                 // inserted into ReportsDBAdapter's database.
-                var ds = _ReportDBAdapter.ExecuteQuery($"SELECT * FROM [{EscapeName(tableName)}]");
+                var ds = userDBAdapter.ExecuteQuery($"SELECT * FROM [{EscapeName(tableName)}]");
                 foreach (DataRow dataTableRow in ds.Rows)
                 {
                     var DataType = ds.Columns[field].DataType.ToString();
@@ -708,12 +707,12 @@ namespace RaltaBex.Database
                         query = FormattableString.Invariant($"SELECT COUNT(*) FROM [{EscapeName(tableName)}] WHERE [{EscapeName(field)}] = {dataTableRow[field]}");
 
 
-                    var obj = ReportsDBAdapter.ExecuteScalar(query);
+                    var matchCount = ReportsDBAdapter.ExecuteScalar(query);
                     var fields = string.Empty;
                     var values = string.Empty;
                     // COUNT(*) comes back as an int, so this cast holds; a row is inserted only
                     // when no match exists.
-                    if ((int)obj <= 0) // does not exist so insert into database.
+                    if ((int)matchCount <= 0) // does not exist so insert into database.
                     {
                         foreach (DataColumn col in ds.Columns)
                         {
@@ -751,7 +750,7 @@ namespace RaltaBex.Database
                         ReportsDBAdapter.ExecuteNonQuery(query);
                     }
                 }
-                _ReportDBAdapter.Close();
+                userDBAdapter.Close();
             }
             return;
         }

@@ -54,7 +54,7 @@ namespace RaltaBex.Database
             if (dbCommand == null) return reader;
 
             if (dbCommand is SqlCommand)
-                reader = (SqlDataReader)dbCommand.ExecuteReader(CommandBehavior.SequentialAccess);
+                reader = dbCommand.ExecuteReader(CommandBehavior.SequentialAccess);
 
             return reader;
         }

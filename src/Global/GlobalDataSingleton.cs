@@ -24,8 +24,8 @@ namespace RaltaBex.Global
         #region Private fields
 
         private const string _strBaseRegRoot = "HKEY_CURRENT_USER\\Software\\BelneLia\\Aspen Icarus Products\\";
-        private const int _commnadLineMax = 6;
-        private string _version = string.Empty;
+        private const int _commandLineMax = 6;
+        private string _installDirKey = string.Empty;
         private string _databaseType = "SQLSERVER";
         private string _appPath = System.Environment.CurrentDirectory;
         
@@ -38,7 +38,7 @@ namespace RaltaBex.Global
         private string _databasedir;
         private string _trendingDatabaseDir;
         private string _exceltemplatedir;
-        private string _stadardreportdir;
+        private string _standardreportdir;
         private string _projectname = string.Empty;
         private string _scenarioname = string.Empty;
         private int _pageSize = 0;
@@ -55,7 +55,7 @@ namespace RaltaBex.Global
         /// <summary>
         /// Loaded report data tables by report id and chunk number
         /// </summary>
-        public Dictionary<string, DataTable> SelectedReportDatables = new Dictionary<string, DataTable>();
+        public Dictionary<string, DataTable> SelectedReportDataTables = new Dictionary<string, DataTable>();
 
         /// <summary>
         /// Private so that all pages share the one instance returned by GetInstance.
@@ -81,19 +81,19 @@ namespace RaltaBex.Global
         /// <summary>
         /// Base Registry Root
         /// </summary>
-        public string Version
+        public string InstallDirKey
         {
 
             get
             {
-                if (string.IsNullOrEmpty(_version))
+                if (string.IsNullOrEmpty(_installDirKey))
                 {
                     // Builds the registry key path under HKEY_CURRENT_USER that every
                     // install-folder lookup reads from; the "40.0" segment is fixed here, so the
                     // key is the same on every call.
-                    _version = (string)(_strBaseRegRoot + "40.0" + "\\Reporter\\InstallDir\\");
+                    _installDirKey = _strBaseRegRoot + "40.0" + "\\Reporter\\InstallDir\\";
                 }
-                return _version;
+                return _installDirKey;
             }
         }
 
@@ -126,7 +126,7 @@ namespace RaltaBex.Global
                     // Joins the registry folder, project name and scenario name, then collapses
                     // doubled backslashes so a registry value ending in "\" does not produce
                     // "dir\\proj". A null registry value gives a path starting with "\".
-                    _reportsDatabaseDir =string.Format("{0}\\{1}\\{2}",  RegistryHelper.GetValue(Version, "ReportsDatabaseDir", null) , ProjectName,  ScenarioName).Replace("\\\\","\\");
+                    _reportsDatabaseDir =string.Format("{0}\\{1}\\{2}",  RegistryHelper.GetValue(InstallDirKey, "ReportsDatabaseDir", null) , ProjectName,  ScenarioName).Replace("\\\\","\\");
                 }
                 return _reportsDatabaseDir;
             }
@@ -196,7 +196,7 @@ namespace RaltaBex.Global
             {
                 if (string.IsNullOrEmpty(_databasedir))
                 {
-                    _databasedir = RegistryHelper.GetValue(Version, "DatabaseDir", null);
+                    _databasedir = RegistryHelper.GetValue(InstallDirKey, "DatabaseDir", null);
                 }
                 return _databasedir;
             }
@@ -211,7 +211,7 @@ namespace RaltaBex.Global
             {
                 if (string.IsNullOrEmpty(_trendingDatabaseDir))
                 {
-                    _trendingDatabaseDir = RegistryHelper.GetValue(Version, "TrendingDatabaseDir", null);
+                    _trendingDatabaseDir = RegistryHelper.GetValue(InstallDirKey, "TrendingDatabaseDir", null);
                 }
                 return _trendingDatabaseDir;
             }
@@ -228,7 +228,7 @@ namespace RaltaBex.Global
             {
                 if (string.IsNullOrEmpty(_exceltemplatedir))
                 {
-                    _exceltemplatedir = RegistryHelper.GetValue(Version, "ExcelTemplateDir", null);
+                    _exceltemplatedir = RegistryHelper.GetValue(InstallDirKey, "ExcelTemplateDir", null);
                 }
                 return _exceltemplatedir;
             }
@@ -238,17 +238,17 @@ namespace RaltaBex.Global
         /// <summary>
         ///  Standard Report Dir from registry
         /// </summary>
-        public string StadardReportDir
+        public string StandardReportDir
         {
             get
             {
-                if (string.IsNullOrEmpty(_stadardreportdir))
+                if (string.IsNullOrEmpty(_standardreportdir))
                 {
-                    _stadardreportdir = RegistryHelper.GetValue(Version, "StadardReportDir", null);
+                    _standardreportdir = RegistryHelper.GetValue(InstallDirKey, "StadardReportDir", null);
                 }
-                return _stadardreportdir;
+                return _standardreportdir;
             }
-            set { _stadardreportdir = value; }
+            set { _standardreportdir = value; }
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace RaltaBex.Global
                 // int?" cast. Setting the property to 0 makes the next read go back to the
                 // registry.
                 if (_pageSize == 0)
-                    _pageSize = (Registry.GetValue( GlobalDataSingleton.GetInstance().Version, "PageSize",  500000) as int?) ?? 500000;
+                    _pageSize = (Registry.GetValue( InstallDirKey, "PageSize",  500000) as int?) ?? 500000;
                 return _pageSize;
             }
             set { _pageSize = value; }
@@ -342,9 +342,9 @@ namespace RaltaBex.Global
         /// <summary>
         /// No of user command-line arguments
         /// </summary>
-        public int CommnndLineMax
+        public int CommandLineMax
         {
-            get { return _commnadLineMax; }
+            get { return _commandLineMax; }
         }
 
 
@@ -379,11 +379,11 @@ namespace RaltaBex.Global
                     break;
             }
 
-            DatabaseHelper _dbheper = new DatabaseHelper();
-            if (_dbheper.OpenAdapter())
+            DatabaseHelper _dbHelper = new DatabaseHelper();
+            if (_dbHelper.OpenAdapter())
             {
-                resultTable = _dbheper.GetReportsTableByType(sReportSmallType);
-                _dbheper.CloseAdapter();
+                resultTable = _dbHelper.GetReportsTableByType(sReportSmallType);
+                _dbHelper.CloseAdapter();
             }
 
 
@@ -420,11 +420,11 @@ namespace RaltaBex.Global
         public ObservableCollection<TreeViewModel> GetManagementReportsCollection()
         {
             DataTable resultTable = new DataTable();
-            DatabaseHelper _dbheper = new DatabaseHelper();
-            if (_dbheper.OpenAdapter())
+            DatabaseHelper _dbHelper = new DatabaseHelper();
+            if (_dbHelper.OpenAdapter())
             {
-                resultTable = _dbheper.GetManagementReportsTable(ImportType);
-                _dbheper.CloseAdapter();
+                resultTable = _dbHelper.GetManagementReportsTable(ImportType);
+                _dbHelper.CloseAdapter();
             }
 
             StandardTrie tree = new StandardTrie();
@@ -473,7 +473,7 @@ namespace RaltaBex.Global
         /// </summary>
         public string[] GetFormatArray(string sID)
         {
-            string[] Array = null;
+            string[] formats = null;
             DatabaseHelper helper = new DatabaseHelper();
             try
             {
@@ -481,19 +481,19 @@ namespace RaltaBex.Global
                 {
                     string sFormat = helper.getfStr(sID);
                     if (string.IsNullOrEmpty(sFormat))
-                        return Array;
+                        return formats;
                     // Hides "#," behind "@" so commas inside a number format do not split it; e.g.
                     // "'#,##0','0.00'" gives "'@##0'" and "'0.00'".
-                    Array = sFormat.Replace("#,", "@").Split(new string[] { "," }, StringSplitOptions.None);
-                    for (int i = 0; i < Array.Length; i++)
+                    formats = sFormat.Replace("#,", "@").Split(new string[] { "," }, StringSplitOptions.None);
+                    for (int i = 0; i < formats.Length; i++)
                     {
-                        if (!string.IsNullOrEmpty(Array[i]))
+                        if (!string.IsNullOrEmpty(formats[i]))
                         {
-                            Array[i] = Array[i].Replace("@", "#,");
-                            int len = Array[i].Length;
+                            formats[i] = formats[i].Replace("@", "#,");
+                            int len = formats[i].Length;
                             // Strips the first and last character, the quotes around each format;
                             // an entry of length 1 has no format and becomes empty.
-                            Array[i] = len > 1 ? Array[i].Substring(1, len - 2) : string.Empty;
+                            formats[i] = len > 1 ? formats[i].Substring(1, len - 2) : string.Empty;
                         }
                     }
                 }
@@ -504,7 +504,7 @@ namespace RaltaBex.Global
             {
                 helper.CloseAdapter();
             }
-            return Array;
+            return formats;
         }
 
         /// <summary>
@@ -552,25 +552,25 @@ namespace RaltaBex.Global
         /// </summary>
         private string GetUniqueReportName(string id)
         {
-            string[] array = new string[] { string.Empty, string.Empty };
+            string[] names = new string[] { string.Empty, string.Empty };
             DatabaseHelper helper = new DatabaseHelper();
             if (helper.OpenAdapter())
             {
-                array = helper.getReportName(id);
+                names = helper.getReportName(id);
                 helper.CloseAdapter();
                 // Expects getReportName to return at least two entries: display name and template
                 // name.
-                if (string.IsNullOrEmpty(array[0]) && string.IsNullOrEmpty(array[1]))
+                if (string.IsNullOrEmpty(names[0]) && string.IsNullOrEmpty(names[1]))
                     return string.Empty;
             }
 
             // If the adapter did not open, both names stay empty and the template is not found.
-            if (!File.Exists(StadardReportDir + array[1] + ".RDL"))
+            if (!File.Exists(StandardReportDir + names[1] + ".RDL"))
             {
-                MessageBox.Show(string.Format("Template file '{0}' not found.", StadardReportDir + array[1] + ".RDL") + System.Environment.NewLine + System.Environment.NewLine + "This report will not be generated.", "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(string.Format("Template file '{0}' not found.", StandardReportDir + names[1] + ".RDL") + System.Environment.NewLine + System.Environment.NewLine + "This report will not be generated.", "RaltaBex", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return string.Empty;
             }
-            return array[0];
+            return names[0];
         }
 
         /// <summary>
@@ -595,15 +595,15 @@ namespace RaltaBex.Global
                     if (string.IsNullOrEmpty(TemplName))
                         return;
 
-                    ReportPath = StadardReportDir + TemplName + ".RDL";
+                    ReportPath = StandardReportDir + TemplName + ".RDL";
                     if (string.IsNullOrEmpty(ReportPath))
                         return;
 
                     strSQl = GetQueryFromReport(ReportPath);
                     // Chunks of an earlier load of this report are dropped, so a reload that gives
                     // fewer chunks leaves none of the old ones behind.
-                    foreach (string chunkKey in SelectedReportDatables.Keys.Where(key => key.StartsWith(id + "_")).ToList())
-                        SelectedReportDatables.Remove(chunkKey);
+                    foreach (string chunkKey in SelectedReportDataTables.Keys.Where(key => key.StartsWith(id + "_")).ToList())
+                        SelectedReportDataTables.Remove(chunkKey);
                     int i = 0;
                     // Only reports whose post-procedure is "[MacroSet_4]" are loaded in
                     // PAGESIZE-row chunks, keyed id_1, id_2, ...; all others are stored whole
@@ -617,12 +617,12 @@ namespace RaltaBex.Global
                             if (dt == null)
                                 return;
                             i = i + 1;
-                            SelectedReportDatables[id + "_" + i.ToString()] = dt;
+                            SelectedReportDataTables[id + "_" + i.ToString()] = dt;
                         }
                     }
                     else
                     {
-                        SelectedReportDatables[id + "_" + i.ToString()] = _adapter.ExecuteQuery(strSQl);
+                        SelectedReportDataTables[id + "_" + i.ToString()] = _adapter.ExecuteQuery(strSQl);
                     }
                   
                 }

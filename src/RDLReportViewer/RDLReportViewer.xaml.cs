@@ -46,7 +46,7 @@ namespace RaltaBex.RDLReportViewer
         private string _indexOfTotal;
         private string _totalPages;
         private string _currentId = "";
-        private string SReportExcuteTime = string.Empty;
+        private string SReportExecuteTime = string.Empty;
         private Microsoft.Reporting.WinForms.ZoomMode zoomMode = ZoomMode.FullPage;
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace RaltaBex.RDLReportViewer
                 btnNextPage.IsEnabled = true;
             }
         }
-        void ShowHideReportNaviagtionBar(Visibility visibility)
+        void ShowHideReportNavigationBar(Visibility visibility)
         {
             btnFristPage.Visibility = visibility;
             btnPrePage.Visibility = visibility;
@@ -161,7 +161,7 @@ namespace RaltaBex.RDLReportViewer
             textPage.Visibility = visibility;
         }
 
-        private string _reportName = string.Empty;
+        private string _templateName = string.Empty;
 
         public string ReportName
         {
@@ -220,13 +220,12 @@ namespace RaltaBex.RDLReportViewer
             // name, so GetField returns null if the Report Viewer assembly has no field of that
             // name. The change only affects the export list of the current LocalReport, which is
             // why InitializeViewer calls this again after every Reset.
-            RenderingExtension file_rende = this._reportViewer.LocalReport.ListRenderingExtensions().ToList().Find(x => x.Name.Equals("EXCELOPENXML", StringComparison.CurrentCultureIgnoreCase));
-            if (file_rende != null)
+            RenderingExtension excelExtension = this._reportViewer.LocalReport.ListRenderingExtensions().ToList().Find(x => x.Name.Equals("EXCELOPENXML", StringComparison.CurrentCultureIgnoreCase));
+            if (excelExtension != null)
             {
-                object obj = file_rende;
                 FieldInfo
-                    fi = obj.GetType().GetField("m_isVisible", BindingFlags.NonPublic | BindingFlags.Instance);
-                fi.SetValue(obj, false);
+                    fi = excelExtension.GetType().GetField("m_isVisible", BindingFlags.NonPublic | BindingFlags.Instance);
+                fi.SetValue(excelExtension, false);
             }
         }
 
@@ -352,11 +351,11 @@ namespace RaltaBex.RDLReportViewer
                 string templateNameQuery = string.Format("SELECT TemplName FROM [Stored Reports] WHERE ID= '{0}' AND TYPE='Crystal'", GlobalDataSingleton.EscapeSqlLiteral(id));
                             // ExecuteScalar returns the template name used both as the .RDL file
                             // name and as the data-source name in LoadReportData.
-                            _reportName = databaseAdapter.ExecuteScalar(templateNameQuery).ToString();
+                            _templateName = databaseAdapter.ExecuteScalar(templateNameQuery).ToString();
 
-                if (!string.IsNullOrEmpty(_reportName))
+                if (!string.IsNullOrEmpty(_templateName))
                 {
-                    LoadReportData(ref databaseAdapter, _reportName, id, isNew);
+                    LoadReportData(ref databaseAdapter, _templateName, id, isNew);
                 }
                 databaseAdapter.Close();
             }
@@ -364,9 +363,9 @@ namespace RaltaBex.RDLReportViewer
 
         private void LoadReportData(ref DatabaseAdapter databaseAdapter, string templateName,string id, bool isNew)
         {
-            // StadardReportDir is concatenated directly, so it must end with a path separator. The
+            // StandardReportDir is concatenated directly, so it must end with a path separator. The
             // result is never empty, so the null check below never returns.
-            _reportPath = GlobalDataSingleton.GetInstance().StadardReportDir + templateName  + ".RDL";
+            _reportPath = GlobalDataSingleton.GetInstance().StandardReportDir + templateName  + ".RDL";
 
             if (string.IsNullOrEmpty(_reportPath))
                 return;
@@ -382,16 +381,16 @@ namespace RaltaBex.RDLReportViewer
                     // Data pages of a report are the cached tables whose keys start with "<id>_".
                     // Key order in the dictionary sets page order. If there are none, the viewer
                     // is left without data sources or a refresh.
-                    _list = GlobalDataSingleton.GetInstance().SelectedReportDatables.Keys.Where(key => key.StartsWith(id+"_")).ToList();
+                    _list = GlobalDataSingleton.GetInstance().SelectedReportDataTables.Keys.Where(key => key.StartsWith(id+"_")).ToList();
             if (_list.Count == 0)  return;
             // The page bar is hidden, not collapsed, for single-page reports, so the toolbar
             // layout does not shift.
-            ShowHideReportNaviagtionBar(_list.Count > 1? Visibility.Visible : Visibility.Hidden);
+            ShowHideReportNavigationBar(_list.Count > 1? Visibility.Visible : Visibility.Hidden);
             CurrentPage = 0;
 
-            if (GlobalDataSingleton.GetInstance().SelectedReportDatables.ContainsKey(_list[CurrentPage]))
+            if (GlobalDataSingleton.GetInstance().SelectedReportDataTables.ContainsKey(_list[CurrentPage]))
             {
-                dataTable = GlobalDataSingleton.GetInstance().SelectedReportDatables[_list[CurrentPage]];
+                dataTable = GlobalDataSingleton.GetInstance().SelectedReportDataTables[_list[CurrentPage]];
             }
             _reportViewer.LocalReport.DataSources.Clear();
             // The data source name must match the dataset name inside the RDL, which here is the
@@ -403,13 +402,13 @@ namespace RaltaBex.RDLReportViewer
 
         private void ReloadPage()
         {
-            if (GlobalDataSingleton.GetInstance().SelectedReportDatables.ContainsKey(_list[CurrentPage]))
+            if (GlobalDataSingleton.GetInstance().SelectedReportDataTables.ContainsKey(_list[CurrentPage]))
             {
                 _reportViewer.LocalReport.DataSources.Clear();
-                // Reuses _reportName from the last ProcessReport(string, bool) call as the
+                // Reuses _templateName from the last ProcessReport(string, bool) call as the
                 // data-source name. Only the data changes: parameters and ReportPath are not set
                 // again.
-                _reportViewer.LocalReport.DataSources.Add(new ReportDataSource(_reportName, GlobalDataSingleton.GetInstance().SelectedReportDatables[_list[CurrentPage]]));
+                _reportViewer.LocalReport.DataSources.Add(new ReportDataSource(_templateName, GlobalDataSingleton.GetInstance().SelectedReportDataTables[_list[CurrentPage]]));
                 _reportViewer.RefreshReport();
             }
         }
@@ -485,7 +484,7 @@ namespace RaltaBex.RDLReportViewer
                             // passes isNew false and keeps the earlier time, so every report in a
                             // session shows one run time.
                             if (isNew)
-                                SReportExcuteTime = DateTime.Now.ToString("g", System.Globalization.CultureInfo.CreateSpecificCulture(System.Threading.Thread.CurrentThread.CurrentCulture.Name));
+                                SReportExecuteTime = DateTime.Now.ToString("g", System.Globalization.CultureInfo.CreateSpecificCulture(System.Threading.Thread.CurrentThread.CurrentCulture.Name));
                             break;
                         case "decimalseparator":
                             {
@@ -508,7 +507,7 @@ namespace RaltaBex.RDLReportViewer
                     }
                     else if (reportInfo.Name.ToLower() == "executiontime")
                     {
-                        arrParams[i].Values.Add(SReportExcuteTime);
+                        arrParams[i].Values.Add(SReportExecuteTime);
                     }
                     else if (arrParams[i].Values.Count == 0)
                     {

@@ -26,7 +26,7 @@ namespace RaltaBex.Utility
         /// </summary>
         public static bool CheckRegistryEntries()
         {
-            string dirString = @"HKEY_CURRENT_USER\Software\BelneLia\Aspen Icarus Products\" + "40.0" + @"\Reporter\InstallDir\";
+            string dirString = _strBaseRegRoot + "40.0" + @"\Reporter\InstallDir\";
 
             if (RegistryHelper.GetValue(dirString, "DatabaseDir", null) == null ||
                 RegistryHelper.GetValue(dirString, "ExcelTemplateDir", null) == null ||

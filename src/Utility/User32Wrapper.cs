@@ -7,9 +7,6 @@ namespace RaltaBex.Utility
     {
         private const int GWL_STYLE = (-16);
         private const int WS_SYSMENU = 0x80000;
-        /// <summary>
-        /// Not read by the methods below.
-        /// </summary>
         private const int INT_SIZE = 8;
 
         /// <summary>
@@ -32,7 +29,7 @@ namespace RaltaBex.Utility
         {
             // An IntPtr of 8 bytes means a 64-bit process, which needs the pointer-sized entry
             // points.
-            if (IntPtr.Size == 8)
+            if (IntPtr.Size == INT_SIZE)
             {
                 return GetWindowLongPtr64(hWnd, nIndex);
             }
@@ -48,7 +45,7 @@ namespace RaltaBex.Utility
 
          public static IntPtr SetWindowLongPtr(HandleRef hWnd, int nIndex, IntPtr dwNewLong)
         {
-            if (8 == IntPtr.Size)
+            if (INT_SIZE == IntPtr.Size)
             {
                 return SetWindowLongPtr64(hWnd, nIndex, dwNewLong);
             }
