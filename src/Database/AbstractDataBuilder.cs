@@ -463,27 +463,7 @@ namespace RaltaBex.Database
             {
                 try
                 {
-                    List<string> keyTables = GetKeyTablesList(sourceDatabase);
-                    foreach (var table in GetSchemaList(sourceDatabase, SchemaType.TABLE))
-                    {
-                        var check = keyTables.FirstOrDefault(x => x == table);
-                        if (check == null)
-                        {
-                            var check2 = resultSet.FirstOrDefault(x => x == table);
-                            if (check2 != null)
-                            {
-                                Adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
-                            }
-
-                            string sql = GetImportTableQuery(table, sourceDatabase);
-                            // LstTrend is imported in ID order so its rows keep their sequence.
-                            if (table == "LstTrend")
-                            {
-                                sql += " ORDER BY ID ASC";
-                            }
-                            Adapter.ExecuteNonQuery(sql);
-                        }
-                    }
+                    ImportTables(Adapter, GetSchemaList(sourceDatabase, SchemaType.TABLE), sourceDatabase, resultSet);
                 }
                 finally
                 {
@@ -542,27 +522,7 @@ namespace RaltaBex.Database
             {
                 try
                 {
-                    //should not include keyTables
-                    List<string> keyTables = GetKeyTablesList(sourceDatabase);
-                    foreach (var table in listSource)
-                    {
-                        var check = keyTables.FirstOrDefault(x => x == table);
-                        if (check == null)
-                        {
-                            var check2 = resultSet.FirstOrDefault(x => x == table);
-                            if (check2 != null)
-                            {
-                                Adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
-                            }
-
-                            string sql = GetImportTableQuery(table, sourceDatabase);
-                            if (table == "LstTrend")
-                            {
-                                sql += " ORDER BY ID ASC";
-                            }
-                            Adapter.ExecuteNonQuery(sql);
-                        }
-                    }
+                    ImportTables(Adapter, listSource, sourceDatabase, resultSet);
                 }
                 finally
                 {
@@ -570,6 +530,36 @@ namespace RaltaBex.Database
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// Copies the listed tables of the source through the destination's open adapter,
+        /// dropping those the destination already holds; key user tables are skipped.
+        /// </summary>
+        private void ImportTables(DatabaseAdapter adapter, List<string> tables, string sourceDatabase, List<string> resultSet)
+        {
+            //should not include keyTables
+            List<string> keyTables = GetKeyTablesList(sourceDatabase);
+            foreach (var table in tables)
+            {
+                var check = keyTables.FirstOrDefault(x => x == table);
+                if (check == null)
+                {
+                    var check2 = resultSet.FirstOrDefault(x => x == table);
+                    if (check2 != null)
+                    {
+                        adapter.ExecuteNonQuery("DROP TABLE [" + table + "]");
+                    }
+
+                    string sql = GetImportTableQuery(table, sourceDatabase);
+                    // LstTrend is imported in ID order so its rows keep their sequence.
+                    if (table == "LstTrend")
+                    {
+                        sql += " ORDER BY ID ASC";
+                    }
+                    adapter.ExecuteNonQuery(sql);
+                }
+            }
         }
 
         public abstract bool ImportDatabaseQueries(string sourceDatabase);
